@@ -198,7 +198,7 @@ namespace Belretix.Serial
                 {
                     // TryParse reports how many leading bytes it consumed; the loop runs again
                     // while bytes were consumed and some remain.
-                    matchedCnt = FrameParser.TryParse(_inputBuffer, ref frame);
+                    matchedCnt = FrameParser.TryParse(_inputBuffer, out frame);
                     if (matchedCnt > 0)
                     {
                         List<byte> deletedData = _inputBuffer.GetRange(0, matchedCnt);
@@ -423,7 +423,7 @@ namespace Belretix.Serial
 
         public bool Write(byte[] data)
         {
-            _eventAggregator.PublishOnUIThread(TransmissionStatesEnum.Transmitting);
+            _eventAggregator.PublishOnUIThread(TransmissionStatesEnum.Sending);
             try
             {
                 if (!SerialPort.IsOpen)

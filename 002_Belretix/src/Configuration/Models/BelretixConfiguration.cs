@@ -1,5 +1,4 @@
 using Belretix.Configuration.Enums;
-using Belretix.Configuration.Exceptions;
 using Belretix.Configuration.Helpers;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Belretix.Configuration.Helpers;
-using Belretix.Configuration.Exceptions;
 
 namespace Belretix.Configuration.Models {
 	public class BelretixFirmware {

@@ -27,7 +27,7 @@ namespace Belretix.Configuration.Models
 		/// The signature is reversed here, matching the byte order a device reports, so a device
 		/// signature and a converted firmware compare the same way.
 		/// </summary>
-		public static explicit operator FirmwareInfo(BelretixFirmware firmware)
+		public static implicit operator FirmwareInfo(BelretixFirmware firmware)
 		{
 			//Explicit firmware conversion to firmware info used when firmware and device are with the same PID and different signature
 			FirmwareInfo firmwareInfo = new FirmwareInfo()

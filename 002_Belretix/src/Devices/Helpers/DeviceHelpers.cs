@@ -14,7 +14,7 @@ namespace Belretix.Devices.Helpers
 		/// Allows writing firmware built for the listed 250 variants onto a device identified as a
 		/// 200; no other direction is allowed.
 		/// </summary>
-		public static bool PermissionForIncompatible_250R(FirmwareInfo selectedDeviceInfo,
+		public static bool PermissionForIncompatible_250R(this FirmwareInfo selectedDeviceInfo,
 														  BelretixFirmware readedFirmware)
 		{
 			ushort selectedDevID = selectedDeviceInfo.DevID;
@@ -90,7 +90,7 @@ namespace Belretix.Devices.Helpers
 		/// Compares processor signatures while ignoring zero padding at either end. It accepts
 		/// either byte order of the firmware signature against the reversed device signature.
 		/// </summary>
-		public static bool CompareInvertedProcessorSignature(FirmwareInfo selectedDeviceInfo,
+		public static bool CompareInvertedProcessorSignature(this FirmwareInfo selectedDeviceInfo,
 															 BelretixFirmware readedFirmware)
 		{
 			byte[] firmwareMasterSignature = readedFirmware.Signature;
