@@ -1,5 +1,6 @@
 using Caliburn.Micro;
 using Belretix.Configuration.DeviceModels;
+using Belretix.Configuration.Enums;
 using Belretix.Configuration.Models;
 using Belretix.Devices.DeviceModels;
 
@@ -29,7 +30,7 @@ namespace EcoUpdater.Helpers
 
             // No known device matches the id, so an UnknownDevice carrying the id and the firmware
             // info is returned instead of null.
-            return new UnknownDevice(configurationContainer.Firmware.TargetDevice)
+            return new UnknownDevice(configurationContainer.Firmware.TargetDevice, 0, DeviceStateEnum.BootModeSingle)
             {
                 FirmwareInfo = configurationContainer.Firmware
             };

@@ -28,11 +28,11 @@ namespace EcoUpdater.Helpers
             var communicationProtocol = device.GetCommunicationType(deviceState);
 
             IFrame frame;
-            if (communicationProtocol == DeviceCommunicationTypeEnum.ECO)
+            if (communicationProtocol == DeviceCommunicationTypeEnum.EcoFrame)
             {
                 frame = EcoFrameBuilder.Build(device, data, requersCode, deviceState);
             }
-            else if (communicationProtocol == DeviceCommunicationTypeEnum.GZM)
+            else if (communicationProtocol == DeviceCommunicationTypeEnum.GazModem)
             {
                 frame = GazModemFrameBuilder.Build(device, data, requersCode, deviceState);
             }

@@ -43,7 +43,7 @@ namespace EcoUpdater.StepModels
             }
 
             // The frame has no payload and addresses the master with the FlashLoader device state.
-            IFrame frame = DeviceFrameBuilder.Build(selectedDeviceMaster, null, RequestCodeEnum.DisallowSendingData, DeviceStateEnum.FlashLoader);
+            IFrame frame = DeviceFrameBuilder.Build(selectedDeviceMaster, null, RequestCodeEnum.CalmDownMasterEcoMax, DeviceStateEnum.BootModeAll);
 
             // One attempt with a 1000 timeout. The result is not read, so Status becomes Done
             // either way.

@@ -47,8 +47,8 @@ namespace EcoUpdater.StepModels
             _currentDevice = device;
             _eventAggregator.Subscribe(this);
 
-            var searchDeviceState = DeviceStateEnum.Search;
-            var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.GetFirmware, searchDeviceState);
+            var searchDeviceState = DeviceStateEnum.NormalModeAll;
+            var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.GetHwSwVersion, searchDeviceState);
 
             await _serial.SyncWrite(frame, 3, 3000, cancellationToken);
 
@@ -72,10 +72,10 @@ namespace EcoUpdater.StepModels
                 var masterDevices = _devicesContainer.AllDevicesForSpeed.SelectMany(x => x.Value).Where(d => d.IsMaster);
                 foreach (var master in masterDevices)
                 {
-                    if (master.SlaveDevices != null && master.SlaveDevices.Any(d => d.GetId(DeviceStateEnum.Master) == device.GetId(DeviceStateEnum.Master)))
+                    if (master.SlaveDevices != null && master.SlaveDevices.Any(d => d.GetId(DeviceStateEnum.NormalModeSingle) == device.GetId(DeviceStateEnum.NormalModeSingle)))
                     {
                         MasterDevice = master;
-                        var frameGetMasterDetails = DeviceFrameBuilder.Build(master, null, RequestCodeEnum.GetFirmware, master.DeviceState);
+                        var frameGetMasterDetails = DeviceFrameBuilder.Build(master, null, RequestCodeEnum.GetHwSwVersion, master.DeviceState);
                         await _serial.SyncWrite(frameGetMasterDetails, 5, 1000, cancellationToken);
                         break;
                     }
@@ -101,7 +101,7 @@ namespace EcoUpdater.StepModels
             // being updated.
             var deviceToCheck = MasterDevice == null ? _currentDevice : MasterDevice;
 
-            if (deviceToCheck.GetId(DeviceStateEnum.Master) != message.Id)
+            if (deviceToCheck.GetId(DeviceStateEnum.NormalModeSingle) != message.Id)
                 return;
 
             deviceToCheck.ReadDeviceInformation(message.Data.ToList());
@@ -110,9 +110,9 @@ namespace EcoUpdater.StepModels
 
             // When the reply came from the master, the version compared is the one recorded for
             // the matching slave entry.
-            if (deviceToCheck.GetId(DeviceStateEnum.Master) != _currentDevice.GetId(DeviceStateEnum.Master))
+            if (deviceToCheck.GetId(DeviceStateEnum.NormalModeSingle) != _currentDevice.GetId(DeviceStateEnum.NormalModeSingle))
             {
-                masterDeviceSw = deviceToCheck.SlaveDevices.FirstOrDefault(x => x.GetId(DeviceStateEnum.Master) == _currentDevice.GetId(DeviceStateEnum.Master)).FirmwareInfo.SW_Version;
+                masterDeviceSw = deviceToCheck.SlaveDevices.FirstOrDefault(x => x.GetId(DeviceStateEnum.NormalModeSingle) == _currentDevice.GetId(DeviceStateEnum.NormalModeSingle)).FirmwareInfo.SW_Version;
             }
 
             if (masterDeviceSw == _firmwareContainer.Firmware.SW_Version)
@@ -141,7 +141,7 @@ namespace EcoUpdater.StepModels
                     }
 
                     // Unlike the first request, these frames carry the device password as bytes.
-                    var frame = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.GetFirmware, deviceState);
+                    var frame = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.GetHwSwVersion, deviceState);
                     await _serial.SyncWrite(frame, 3, 3000, cancellationToken);
 
                     if (Status == StepStatusEnum.Done)

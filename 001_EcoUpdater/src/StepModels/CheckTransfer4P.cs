@@ -64,7 +64,7 @@ namespace EcoUpdater.StepModels
             frameData.AddRange(BitConverter.GetBytes(fileSize));
             frameData.AddRange(BitConverter.GetBytes(fileCrc));
 
-            var frame = DeviceFrameBuilder.Build(device, frameData.ToArray(), RequestCodeEnum.Confirmation, device.DeviceState);
+            var frame = DeviceFrameBuilder.Build(device, frameData.ToArray(), RequestCodeEnum.Check4P, device.DeviceState);
             // The repeat count and timeout come from the device's 4P details.
             var frameSendCorrectly = await _serial.SyncWrite(frame, (int)device.Device4PDetails.Repeats, (int)device.Device4PDetails.Timeout, cancellationToken);
 

@@ -27,7 +27,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != RequestCodeEnum.ConfirmLoaderModeResult)
+            if (message.Function != (byte)ResponseCodeEnum.ConfirmLoaderMode)
                 return;
 
             // A confirmation frame sets Done and ends the delay, even if the send had reported

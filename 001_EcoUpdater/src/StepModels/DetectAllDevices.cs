@@ -34,18 +34,18 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            var device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.Master) == message.Id).FirstOrDefault();
+            var device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.NormalModeSingle) == message.Id).FirstOrDefault();
 
             if (device == null)
             {
                 // Frames from ids not in the configuration are still recorded as unknown devices.
-                device = new UnknownDevice(message.Id, message.SourceAddress[0], DeviceStateEnum.Master);
+                device = new UnknownDevice(message.Id, message.SourceAddress[0], DeviceStateEnum.NormalModeSingle);
             }
 
-            device.DeviceState = DeviceStateEnum.Master;
+            device.DeviceState = DeviceStateEnum.NormalModeSingle;
 
             foreach (var slave in device.SlaveDevices)
-                slave.DeviceState = DeviceStateEnum.Master;
+                slave.DeviceState = DeviceStateEnum.NormalModeSingle;
 
             var speed = _serial.SerialPort.BaudRate;
             var detectDevices = _devicesContainer.DevicesDetectedForSpeed;
@@ -65,7 +65,7 @@ namespace EcoUpdater.StepModels
         public async override Task Execute(DefaultDevice device, CancellationToken cancellationToken = default(CancellationToken))
         {
             Status = StepStatusEnum.InProgress;
-            var searchDeviceState = DeviceStateEnum.Master;
+            var searchDeviceState = DeviceStateEnum.NormalModeSingle;
             var deviceBaudRates = new List<int>();
             foreach (var dev in _devicesContainer.AllDevices)
             {

@@ -41,18 +41,18 @@ namespace EcoUpdater.StepModels
             }
             // A copy is stored so changing the state and slaves below leaves the configured device
             // unchanged.
-            DefaultDevice device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.Master) == message.Id).FirstOrDefault().Copy();
+            DefaultDevice device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.NormalModeSingle) == message.Id).FirstOrDefault().Copy();
 
             if (device == null)
             {
-                device = new UnknownDevice(message.Id, message.SourceAddress[0], DeviceStateEnum.Master);
+                device = new UnknownDevice(message.Id, message.SourceAddress[0], DeviceStateEnum.NormalModeSingle);
             }
 
-            device.DeviceState = DeviceStateEnum.Master;
+            device.DeviceState = DeviceStateEnum.NormalModeSingle;
 
             // change all slave devices with id of master!
             foreach (var slave in device.SlaveDevices)
-                slave.DeviceState = DeviceStateEnum.Master;
+                slave.DeviceState = DeviceStateEnum.NormalModeSingle;
 
             var speed = _serial.SerialPort.BaudRate;
             var detectDevices = _devicesContainer.DevicesDetectedForSpeed;
@@ -75,7 +75,7 @@ namespace EcoUpdater.StepModels
         public async override Task Execute(DefaultDevice device, CancellationToken cancellationToken = default(CancellationToken))
         {
             Status = StepStatusEnum.InProgress;
-            var searchDeviceState = DeviceStateEnum.Master;
+            var searchDeviceState = DeviceStateEnum.NormalModeSingle;
             var deviceBaudRates = new List<int>();
             foreach (var dev in _devicesContainer.AllDevices)
             {

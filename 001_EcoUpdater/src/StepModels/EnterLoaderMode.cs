@@ -29,11 +29,11 @@ namespace EcoUpdater.StepModels
             _eventAggregator.Subscribe(this);
 
             Debug.WriteLine("DevState: " + device.DeviceState.ToString());
-            var frame = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.SetLoaderMode, device.DeviceState);
+            var frame = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.EnterLoaderMode, device.DeviceState);
             var resendFrame = await _serial.SyncWrite(frame, 2, 2000);
             Status = resendFrame ? StepStatusEnum.Done : StepStatusEnum.Failed;
 
-            device.DeviceState = DeviceStateEnum.Uploader;
+            device.DeviceState = DeviceStateEnum.BootModeAll;
 
             if ((device.FirmwareInfo.DevID == 18 || device.FirmwareInfo.DevID == 17403) && Status == StepStatusEnum.Failed)
             {
@@ -42,7 +42,7 @@ namespace EcoUpdater.StepModels
 
             if (Status == StepStatusEnum.Failed)
             {
-                var frame2 = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.SetLoaderMode, device.DeviceState);
+                var frame2 = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.EnterLoaderMode, device.DeviceState);
                 var resendFrame2 = await _serial.SyncWrite(frame2, 2, 2000);
                 Status = resendFrame2 ? StepStatusEnum.Done : StepStatusEnum.Failed;
             }
@@ -54,7 +54,7 @@ namespace EcoUpdater.StepModels
                 Status = StepStatusEnum.Canceled;
                 return;
             }
-            device.DeviceState = DeviceStateEnum.Loader;
+            device.DeviceState = DeviceStateEnum.BootModeSingle;
 #if DEBUG
             if (_firmwareContainer.DeadRecovery)
                 return;
@@ -83,7 +83,7 @@ namespace EcoUpdater.StepModels
                         return;
                     }
 
-                    var frame = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.SetLoaderMode, device.DeviceState);
+                    var frame = DeviceFrameBuilder.Build(device, BitConverter.GetBytes(device.GetPassword()), RequestCodeEnum.EnterLoaderMode, device.DeviceState);
                     var resendFrame = await _serial.SyncWrite(frame, 2, 2000, cancellationToken);
                     Status = resendFrame ? StepStatusEnum.Done : StepStatusEnum.Failed;
 

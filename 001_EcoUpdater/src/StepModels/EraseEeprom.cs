@@ -31,7 +31,7 @@ namespace EcoUpdater.StepModels
 
             DeviceCommunicationTypeEnum communicationType = device.GetCommunicationType(device.DeviceState);
             byte[] data = new byte[] { 0x50, 0x4C, 0x55, 0x4D };
-            var frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.EraseProfile, device.DeviceState);
+            var frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.EraseEeprom, device.DeviceState);
             // Two attempts with a 5000 ms timeout each; the result alone decides Done or Failed.
             var response = await _serial.SyncWrite(frame, 2, 5000, cancellationToken);
             Status = (response) ? StepStatusEnum.Done : StepStatusEnum.Failed;

@@ -32,7 +32,7 @@ namespace EcoUpdater.StepModels
             if (message.Function != 0xC0)
                 return;
 
-            if (_currentDevice.GetId(DeviceStateEnum.Master) != message.Id)
+            if (_currentDevice.GetId(DeviceStateEnum.NormalModeSingle) != message.Id)
                 return;
 
             _currentDevice.ReadDeviceInformation(message.Data.ToList());
@@ -46,7 +46,7 @@ namespace EcoUpdater.StepModels
             _currentDevice = device;
             _eventAggregator.Subscribe(this);
 
-            var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.GetFirmware, device.DeviceState);
+            var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.GetHwSwVersion, device.DeviceState);
             var frameBytes = frame.ToBytes();
             // Uses the rate at which this device was detected; if none matches by name, the
             // default key 0 is passed.

@@ -27,7 +27,7 @@ namespace EcoUpdater.StepModels
             Status = StepStatusEnum.InProgress;
 
             var communicationType = device.GetCommunicationType(device.DeviceState);
-            var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.LeaveAppMd, device.DeviceState);
+            var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.LeaveLoaderMode, device.DeviceState);
             var result = await _serial.SyncWrite(frame, 5,1000,cancellationToken);
 
             // A true result from SyncWrite maps to Failed here, and to Done otherwise.
@@ -48,7 +48,7 @@ namespace EcoUpdater.StepModels
                 await _serial.Open(_serial.SerialPort.PortName);
                 // DeviceState moves to App only on success, so later frames are built for
                 // application mode only then.
-                device.DeviceState = DeviceStateEnum.App;
+                device.DeviceState = DeviceStateEnum.NormalModeSingle;
             }
 
             // The delay runs whatever the outcome. A cancelled delay replaces any earlier status

@@ -30,7 +30,7 @@ namespace EcoUpdater.StepModels
             // It is always built for bootloader state.
             var selectedDeviceMaster = DeviceHelpers.GetDeviceMaster(_devicesContainer.SelectedDevice);
             
-            var frame = DeviceFrameBuilder.Build(selectedDeviceMaster, null, RequestCodeEnum.LetTalkMaster, DeviceStateEnum.Bootloader);
+            var frame = DeviceFrameBuilder.Build(selectedDeviceMaster, null, RequestCodeEnum.LetTalkMasterEcoMax, DeviceStateEnum.BootModeAll);
             var result = await _serial.SyncWrite(frame, 2, 1000, cancellationToken);
 
             // The write result is not checked, so only cancellation can change this Done status.

@@ -2,6 +2,7 @@ using Caliburn.Micro;
 using EcoUpdater.Helpers;
 using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Models;
+using Belretix.Devices.Enums;
 using Belretix.Devices.Models;
 using Belretix.Serial;
 using System;
@@ -39,14 +40,14 @@ namespace EcoUpdater.StepModels
                 {
                     // ConfigParamsViewData must be present before parameter values can be mapped,
                     // so an empty or unmatched section falls through to the no-op branch.
-                    if (item.PfcSubtype == (ushort)DeviceDataSubSectionsEnum.DeviceDefaultConfiguration &&
+                    if (item.PfcSubtype == (ushort)PfcSubTypeEnum.ConfigDefaultParamsData &&
                                 item.Data.Count > 0 && Configuration.ConfigParamsViewData != null &&
                                 !_firmwareContainer.KeepDefaultConfiguration)
                     {
                         SetDefaultParamsToDescription(item.Data.ToArray());
                         Configuration.IsLoadedDefaultConfigFromFile = true;
                     }
-                    else if (item.PfcSubtype == (ushort)DeviceDataSubSectionsEnum.DeviceCurrentConfiguration &&
+                    else if (item.PfcSubtype == (ushort)PfcSubTypeEnum.ConfigActualParamsData &&
                                 item.Data.Count > 0 && Configuration.ConfigParamsViewData != null &&
                                 !_firmwareContainer.KeepCurrentConfiguration)
                     {
@@ -203,7 +204,7 @@ namespace EcoUpdater.StepModels
         {
             foreach (Section<byte> item in _firmwareContainer.Configuration.PagedFirmware)
             {
-                if (item.PfcSubtype == (ushort)DeviceDataSubSectionsEnum.DeviceDefaultDevice)
+                if (item.PfcSubtype == (ushort)PfcSubTypeEnum.ConfigGeneralData)
                 {
 
                     Configuration = new ReadedConfigDescription(item.Data.ToArray());
@@ -219,7 +220,7 @@ namespace EcoUpdater.StepModels
         {
             foreach (Section<byte> item in _firmwareContainer.Configuration.PagedFirmware)
             {
-                if (item.PfcSubtype == (ushort)DeviceDataSubSectionsEnum.DefaultParamsDescription &&
+                if (item.PfcSubtype == (ushort)PfcSubTypeEnum.ConfigParamsViewData &&
                     Configuration != null)
                 {
                     Configuration.ConfigParamsViewData = item.Data.ToArray();

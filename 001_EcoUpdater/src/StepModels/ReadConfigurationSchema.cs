@@ -35,7 +35,7 @@ namespace EcoUpdater.StepModels
         /// </summary>
         public void Handle(IFrame message)
         {
-            if (message.Function != RequestCodeEnum.GetParams)
+            if (message.Function != (byte)ResponseCodeEnum.ReadConfigurationSchema)
                 return;
             if (message.Data.Count() == 0)
                 return;

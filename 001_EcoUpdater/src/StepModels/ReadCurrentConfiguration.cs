@@ -33,7 +33,7 @@ namespace EcoUpdater.StepModels
         /// </summary>
         public void Handle(IFrame message)
         {
-            if (message.Function != RequestCodeEnum.ReadConfig)
+            if (message.Function != (byte)ResponseCodeEnum.GetConfigActualData)
                 return;
             if (message.Data.Count() == 0)
                 return;
@@ -65,7 +65,7 @@ namespace EcoUpdater.StepModels
             // than 255 parameters wrap around.
             GetConfigParamsData = new byte[] { (byte)(Configuration.EditableParameters.Count), 0x00 };
             
-            var frame = DeviceFrameBuilder.Build(device, GetConfigParamsData, RequestCodeEnum.GetConfigParamsData, device.DeviceState);
+            var frame = DeviceFrameBuilder.Build(device, GetConfigParamsData, RequestCodeEnum.GetConfigActualData, device.DeviceState);
             if (!await _serial.SyncWrite(frame, MAX_REPEAT_FOR_READ_CONFIG_SCHEMA, 1000, cancellationToken))
             {
                 await _serial.SyncWrite(frame, MAX_REPEAT_FOR_READ_CONFIG_SCHEMA, 1000, cancellationToken);

@@ -41,25 +41,25 @@ namespace EcoUpdater.StepModels
         {
             if (message.Data.Count() == 0)
                 return;
-            if (message.Function == RequestCodeEnum.ReadCommonParamsResponse && CommonParamsData == null)
+            if (message.Function == (byte)ResponseCodeEnum.GetCommonParametersData && CommonParamsData == null)
             {
                 CommonParamsData = message.Data;
             }
-            else if (message.Function == RequestCodeEnum.ReadCommonParamsResponse && CommonParamsData != null)
+            else if (message.Function == (byte)ResponseCodeEnum.GetCommonParametersData && CommonParamsData != null)
             { }
-            else if (message.Function == RequestCodeEnum.ProfileNamesAndDescResponse && RawProfilesNames == null)
+            else if (message.Function == (byte)ResponseCodeEnum.GetProfilesName && RawProfilesNames == null)
             {
                 RawProfilesNames = Encoding.UTF8.GetString(message.Data);
             }
-            else if (message.Function == RequestCodeEnum.ProfileNamesAndDescResponse && RawProfilesNames != null)
+            else if (message.Function == (byte)ResponseCodeEnum.GetProfilesName && RawProfilesNames != null)
             { }
-            else if (message.Function == RequestCodeEnum.ReadSensorsResponse && NonEditableParamsData == null)
+            else if (message.Function == (byte)ResponseCodeEnum.GetNonEditableParamsValues && NonEditableParamsData == null)
             {
                  NonEditableParamsData = message.Data;
             }
-            else if (message.Function == RequestCodeEnum.ReadSensorsResponse && NonEditableParamsData != null)
+            else if (message.Function == (byte)ResponseCodeEnum.GetNonEditableParamsValues && NonEditableParamsData != null)
             { }
-            else if (message.Function == RequestCodeEnum.ProfileDataResponse && ProfileData == null)
+            else if (message.Function == (byte)ResponseCodeEnum.GetProfileData && ProfileData == null)
             {
                 ProfileData = message.Data;
                 _delayTimer.Elapsed = true;
@@ -85,7 +85,7 @@ namespace EcoUpdater.StepModels
             // even when no profile reply arrives.
             var stepsCounter = 0;
 
-            await GetConfigData(null, device, cancellationToken, RequestCodeEnum.ReadCommonParams);  /* Get common parameters */
+            await GetConfigData(null, device, cancellationToken, RequestCodeEnum.GetCommonParametersData);  /* Get common parameters */
             
             if (CommonParamsData != null)
             {
@@ -93,14 +93,14 @@ namespace EcoUpdater.StepModels
                 stepsCounter++;
             }
             
-            await GetConfigData(null, device, cancellationToken, RequestCodeEnum.ProfileNamesAndDesc);  /* Get profiles names */
+            await GetConfigData(null, device, cancellationToken, RequestCodeEnum.GetProfilesName);  /* Get profiles names */
             if (RawProfilesNames != null)
             {
                 UpdateProfilesNames(RawProfilesNames);
                 stepsCounter++;
             }
             
-            await GetConfigData(null, device, cancellationToken, RequestCodeEnum.ReadSensors);  /* Get other parameters */
+            await GetConfigData(null, device, cancellationToken, RequestCodeEnum.GetNonEditableParamsValues);  /* Get other parameters */
             if (NonEditableParamsData != null)
             {
                 UpdateNonEditableParamsData(NonEditableParamsData);
@@ -110,7 +110,7 @@ namespace EcoUpdater.StepModels
             for (int i = 0; i < Configuration.Profiles.Count; i++)
             {
                 byte[] data = {(byte) i};
-                await GetConfigData(data, device, cancellationToken, RequestCodeEnum.ProfileData);  /* Get profile data */
+                await GetConfigData(data, device, cancellationToken, RequestCodeEnum.GetProfileData);  /* Get profile data */
                 if (ProfileData != null)
                 {
                     UpdateProfileData(Configuration.Profiles[i], ProfileData);

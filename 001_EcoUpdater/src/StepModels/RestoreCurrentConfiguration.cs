@@ -49,7 +49,7 @@ namespace EcoUpdater.StepModels
             // the frame throws.
             byte[] buffer = CreateDataToSendArray();
             IFrame frame = DeviceFrameBuilder.Build(device, buffer,
-                                                    Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION,
+                                                    Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetConfigActualData,
                                                     device.DeviceState);
 
             bool isOK = await _serial.SyncWrite(frame, MAX_REPEAT_FOR_SET_CONFIG_DATA, 1000, cancellationToken);

@@ -45,25 +45,25 @@ namespace EcoUpdater.StepModels
             SetConfigurations();
 
             // Ramka 1 - wzorcowe wartości parametrów pomiarowych 0x11
-            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_INIT_CP), device, cancellationToken,
-                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_INIT_CP);
+            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonValues), device, cancellationToken,
+                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonValues);
             // Ramka 2 - wzorcowe wartości parametrów pomiarowych (min, max) 0x12
-            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_PL_CP), device, cancellationToken,
-                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_PL_CP);
+            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonRanges), device, cancellationToken,
+                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonRanges);
             // Ramka 3 - wzorcowe parametry profili 0x13
-            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_PL), device, cancellationToken,
-                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_PL);
+            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfilesNames), device, cancellationToken,
+                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfilesNames);
 
             // Ramka 4 - wzorcowe wartości parametrów dla wyliczonych psweudoparametrów 0x14
-            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_KEY_VALUE), device, cancellationToken,
-                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_KEY_VALUE);
+            await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetNonEditableParamsValues), device, cancellationToken,
+                                Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetNonEditableParamsValues);
 
             // Ramki 5 i kolejne - wzorcowe parametry danego profilu  numer = 0x15.
             for (int i = 0; i < ConfigurationToRestore.Profiles.Count; i++)
             {
                 // One frame per profile in order. The profile index is the first payload byte.
-                await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_DEVICE_CP, i), device, cancellationToken,
-                                    Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_DEVICE_CP);
+                await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfileData, i), device, cancellationToken,
+                                    Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfileData);
             }
             // Wymazanie pamięci od zera
             EraseEeprom ereaseEeprom = IoC.Get<EraseEeprom>();
@@ -96,7 +96,7 @@ namespace EcoUpdater.StepModels
             Status = isOK ? StepStatusEnum.Done : StepStatusEnum.Failed;
 
             if (Status == StepStatusEnum.Failed &&
-                requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_DEVICE_CP)
+                requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfileData)
             {
                 // Magic numbers - musi być to taki hack bo inaczej nie idzie.
                 await _serial.SyncWrite(frame, MAX_REPEAT_FOR_SET_CONFIG_DATA, 1000, cancellationToken);
@@ -245,7 +245,7 @@ namespace EcoUpdater.StepModels
         {
             List<byte> array = new List<byte>();
             // Setup initial per-device measuring parameters values
-            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_INIT_CP)
+            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonValues)
             {
                 foreach (DefaultParameter param in ConfigurationToRestore.CommonParameters)
                 {
@@ -253,7 +253,7 @@ namespace EcoUpdater.StepModels
                 }
             }
             // Setup min-max boundary values per device per measurement parameter
-            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_PL_CP)
+            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonRanges)
             {
 
                 foreach (DefaultParameter param in ConfigurationToRestore.CommonParameters)
@@ -263,7 +263,7 @@ namespace EcoUpdater.StepModels
                 }
             }
             // Setup menu texts
-            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_PL)
+            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfilesNames)
             {
                 string txt = "";
                 // Format: the menu text and each profile name, each followed by '|', then a NUL
@@ -282,7 +282,7 @@ namespace EcoUpdater.StepModels
                     array.Add(0);
                 }
             }
-            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_KEY_VALUE)
+            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetNonEditableParamsValues)
             {
 
                 foreach (DefaultParameter param in ConfigurationToRestore.NonEditableParameters)
@@ -304,7 +304,7 @@ namespace EcoUpdater.StepModels
                     }
                 }
             }
-            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.DEVICE_RQ_DATA_SET_CONFIGURATION_DEFAULT_DEVICE_CP)
+            if (requestCode == Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetProfileData)
             {
                 // Per-profile layout: index, one value byte per parameter, then min/max pairs, the
                 // reserved bytes, Menu0 and Menu1.

@@ -42,12 +42,12 @@ namespace EcoUpdater.StepModels
 		{
 			if (message.Function != 0xC0 && message.Function != 0xE8) return;
 
-			var device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.InNetwork) == message.Id).FirstOrDefault();
+			var device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.NormalModeSingle) == message.Id).FirstOrDefault();
 			if (device == null)
 			{
 				// A reply whose id matches no known device is still kept, as an unknown device at
 				// its source address.
-				device = new UnknownDevice(message.Id, message.SourceAddress[0], DeviceStateEnum.InNetwork);
+				device = new UnknownDevice(message.Id, message.SourceAddress[0], DeviceStateEnum.NormalModeSingle);
 			}
 			device.DeviceState = _currentState;
 			List<byte> deviceInfoList = new List<byte>();
@@ -83,7 +83,7 @@ namespace EcoUpdater.StepModels
 			Status = StepStatusEnum.InProgress;
 			Dictionary<int, List<IFrame>> framesToSendWithSpeed = new Dictionary<int, List<IFrame>>();
 
-			_currentState = DeviceStateEnum.OutsideNetwork;
+			_currentState = DeviceStateEnum.NormalModeAll;
 			// With no device or an unknown one, every known device is pinged; otherwise only the
 			// given device.
 			if (device == null || device.GetType() == typeof(UnknownDevice))
@@ -122,7 +122,7 @@ namespace EcoUpdater.StepModels
 			// With a known target, success needs a reply carrying its DevID; otherwise any device
 			// found at any speed counts.
 			bool deviceFound = (device != null && device.FirmwareInfo != null) ? _devicesContainer.DevicesSearchedForSpeed.Any(x => x.Value.Any(d => d.FirmwareInfo.DevID == device.FirmwareInfo.DevID)) : _devicesContainer.DevicesSearchedForSpeed.Any(x => x.Value.Any());
-			Status = deviceFound ? StepStatusEnum.Done : StepStatusEnum.NoDevice;
+			Status = deviceFound ? StepStatusEnum.Done : StepStatusEnum.Failed;
 		}
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace EcoUpdater.StepModels
 		/// </summary>
 		private void UpdateFramesToSend(DefaultDevice dev, Dictionary<int, List<IFrame>> framesToSendWithSpeed, DeviceStateEnum searchDeviceState)
 		{
-			IFrame frame = DeviceFrameBuilder.Build(dev, null, RequestCodeEnum.GetDevicePing, searchDeviceState);
+			IFrame frame = DeviceFrameBuilder.Build(dev, null, RequestCodeEnum.GetHwSwVersion, searchDeviceState);
 
 			List<int> speeds = new List<int>();
 			speeds.AddRange(dev.GetBaudRates(searchDeviceState));

@@ -37,7 +37,7 @@ namespace EcoUpdater.StepModels
 			}
 			var speed = 0;
 			if (_firmwareContainer.DeadRecovery)
-				speed = device.GetBaudRates(DeviceStateEnum.BootLoader).FirstOrDefault();
+				speed = device.GetBaudRates(DeviceStateEnum.BootModeSingle).FirstOrDefault();
 			else
 				speed = _devicesContainer.AllDevicesForSpeed.Where(x => x.Value.Any(d => d.FirmwareInfo.DevID == device.FirmwareInfo.DevID)).FirstOrDefault().Key;
 

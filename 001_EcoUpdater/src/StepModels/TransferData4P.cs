@@ -93,7 +93,7 @@ namespace EcoUpdater.StepModels
 				byte[] currentPartSizeBytes = BitConverter.GetBytes(currentPartSize);
 				frameData.AddRange(currentPartSizeBytes);
 				frameData.AddRange(filePart);
-				IFrame frame = DeviceFrameBuilder.Build(device, frameData.ToArray(), RequestCodeEnum.WriteFileDevice, device.DeviceState);
+				IFrame frame = DeviceFrameBuilder.Build(device, frameData.ToArray(), RequestCodeEnum.Transfer4P, device.DeviceState);
 				CurrentFrameDataCrc = CRC16_CCITT.Compute(filePart);
 				ErrorDetails4P transferStatus = new ErrorDetails4P(Transfer4pStatus.TransferStarted);
 				int currentFrameRepeatCnt = 0;

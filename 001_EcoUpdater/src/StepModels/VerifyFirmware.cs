@@ -1,5 +1,4 @@
 using Caliburn.Micro;
-using EcoUpdater.Common.Extensions;
 using EcoUpdater.Helpers;
 using EcoUpdater.Helpers.Enums;
 using Belretix.Configuration.DeviceModels;
@@ -36,7 +35,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != RequestCodeEnum.VerifyResult)
+            if (message.Function != (byte)ResponseCodeEnum.VerifyFirmware)
                 return;
 
             _responseFrames.Enqueue(message);
@@ -51,7 +50,7 @@ namespace EcoUpdater.StepModels
             BitConverter.GetBytes(_firmwareContainer.Firmware.Verification.VerStartAddr).CopyTo(data, 0);
             BitConverter.GetBytes(_firmwareContainer.Firmware.Verification.VerEndAddr).CopyTo(data, 4);
 
-            IFrame frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.Verify, device.DeviceState);
+            IFrame frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.VerifyFirmware, device.DeviceState);
             // Subscribed before sending so a quick reply is not missed.
             _eventAggregator.Subscribe(this);
 
@@ -96,7 +95,7 @@ namespace EcoUpdater.StepModels
                 {
                     // Only the Belretix_Cs type is compared; other verification types pass whenever
                     // the reply length is right.
-                    if (_firmwareContainer.Firmware.Verification.VerificationType == Belretix.Configuration.Enums.VerificationDataTypeEnum.Belretix_Cs)
+                    if (_firmwareContainer.Firmware.Verification.VerificationType == Belretix.Configuration.Enums.VerificationDataTypeEnum.CRC_16)
                     {
                         if (_firmwareContainer.Firmware.Verification.VerificationData[0] != responseFrame.Data[0] ||
                             _firmwareContainer.Firmware.Verification.VerificationData[1] != responseFrame.Data[1])

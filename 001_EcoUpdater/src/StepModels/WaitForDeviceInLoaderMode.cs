@@ -18,8 +18,6 @@ using System.Collections.Generic;
 using EcoUpdater.Model;
 using System;
 using Belretix.Devices.DeviceModels;
-using Belretix.Devices.Sets;
-using EcoUpdater.Common.Extensions;
 
 namespace EcoUpdater.StepModels
 {
@@ -49,20 +47,20 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != RequestCodeEnum.InLoaderModeInfo)
+            if (message.Function != (byte)ResponseCodeEnum.MasterLoaderMode)
                 return;
 
             // Looks the device up by its loader-mode ID matching the firmware's target. If none is
             // known, an UnknownDevice with that ID stands in, so the later steps still have a
             // device.
-            DefaultDevice device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.Loader) == _firmwareContainer.Firmware.TargetDevice).FirstOrDefault();
+            DefaultDevice device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.BootModeSingle) == _firmwareContainer.Firmware.TargetDevice).FirstOrDefault();
 
             if (device == null)
             {
-                device = new UnknownDevice(_firmwareContainer.Firmware.TargetDevice, 0, DeviceStateEnum.Loader);
+                device = new UnknownDevice(_firmwareContainer.Firmware.TargetDevice, 0, DeviceStateEnum.BootModeSingle);
             }
 
-            device.DeviceState = DeviceStateEnum.Loader;
+            device.DeviceState = DeviceStateEnum.BootModeSingle;
             Debug.WriteLine("Dead recovery device: " + device.Name);
 
             int speed = _serial.SerialPort.BaudRate;

@@ -1,7 +1,6 @@
 using Caliburn.Micro;
 using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Models;
-using Belretix.Configuration.Sets;
 using Belretix.Serial;
 using System;
 using System.Threading;

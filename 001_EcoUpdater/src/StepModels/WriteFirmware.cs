@@ -1,5 +1,4 @@
 using Caliburn.Micro;
-using EcoUpdater.Common.Extensions;
 using EcoUpdater.Helpers;
 using EcoUpdater.Helpers.Enums;
 using EcoUpdater.Model;
@@ -45,7 +44,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != RequestCodeEnum.FirmwareSectionResult)
+            if (message.Function != (byte)ResponseCodeEnum.WriteFirmware)
                 return;
 
             _responseFrames.Enqueue(message);
@@ -137,7 +136,7 @@ namespace EcoUpdater.StepModels
             BitConverter.GetBytes(section.Address).CopyTo(data, 0);
             Buffer.BlockCopy(section.Data.ToArray(), 0, data, 4, bytesToSend);
 
-            IFrame frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.FirmwareSection, device.DeviceState);
+            IFrame frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.WriteFirmware, device.DeviceState);
 
             bool frameSendCorrectly = await _serial.SyncWrite(frame, 5, 1000, cancellationToken);
             // Counted even when the send fails or the reply is wrong, so every kind of failure

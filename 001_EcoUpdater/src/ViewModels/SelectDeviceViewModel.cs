@@ -337,9 +337,9 @@ namespace EcoUpdater.ViewModels
         {
             Debug.WriteLine("UpdateDeviceList: " + device.Name);
             // Skip master devices already listed and devices with the same id and address
-            var foundDevice = _devicesOnLine.Where(x => x.GetId(DeviceStateEnum.Full) == device.GetId(DeviceStateEnum.Full)).ToList();
+            var foundDevice = _devicesOnLine.Where(x => x.GetId(DeviceStateEnum.NormalModeSingle) == device.GetId(DeviceStateEnum.NormalModeSingle)).ToList();
             if (foundDevice.Count() > 0)
-                if (device.IsMaster || foundDevice.Any(x => x.GetAddress(DeviceStateEnum.Full) == device.GetAddress(DeviceStateEnum.Full)))
+                if (device.IsMaster || foundDevice.Any(x => x.GetAddress(DeviceStateEnum.NormalModeSingle) == device.GetAddress(DeviceStateEnum.NormalModeSingle)))
                     return;
             // Devices with no firmware info are never listed. The code below dereferences that
             // info elsewhere.
@@ -417,12 +417,12 @@ namespace EcoUpdater.ViewModels
             var allOnlineDevices = DevicesOnLine.ToList();
             foreach (var device in DevicesOnLine)
             {
-                var sameDevices = allOnlineDevices.Where(x => x.GetId(DeviceStateEnum.Full) == device.GetId(DeviceStateEnum.Full)).ToList();
+                var sameDevices = allOnlineDevices.Where(x => x.GetId(DeviceStateEnum.NormalModeSingle) == device.GetId(DeviceStateEnum.NormalModeSingle)).ToList();
                 if (sameDevices.Count() > 1)
                 {
                     foreach (var sameDev in sameDevices)
                     {
-                        sameDev.Name = sameDev.Name + " " + sameDev.GetAddress(DeviceStateEnum.Full).ToString("X2");
+                        sameDev.Name = sameDev.Name + " " + sameDev.GetAddress(DeviceStateEnum.NormalModeSingle).ToString("X2");
                         // Each renamed device is removed from the working copy, so it is renamed
                         // only once even when a later duplicate matches it again. The loop
                         // iterates DevicesOnLine itself, which is never modified here.

@@ -157,7 +157,7 @@ namespace EcoUpdater.ViewModels
                     break;
                 }
                 // Resetting to the base title also removes any mode name appended earlier.
-                case AppModesEnum.Eco:
+                case AppModesEnum.Default:
                 {
                     //By Default, don't show the app mode
                     AppTitle = _baseAppName;

@@ -152,7 +152,7 @@ namespace EcoUpdater.ViewModels
                 // In dead recovery, the replacement device is marked Active.
                 // WaitForDeviceInLoaderMode then takes the place of the configuration reads and
                 // EnterLoaderMode.
-                _devicesContainer.SelectedDevice.DeviceState = DeviceStateEnum.Active;
+                _devicesContainer.SelectedDevice.DeviceState = DeviceStateEnum.NormalModeSingle;
                 _updateFirmwareSteps.Add(IoC.Get<WaitForDeviceInLoaderMode>());
             }
             else
@@ -401,7 +401,7 @@ namespace EcoUpdater.ViewModels
                     {
                         //Then replace the selected device with a new selected device based on the firmware type.
                         _devicesContainer.SelectedDevice = ConfigurationHelper.GetDeviceFromFirmware();
-                        _devicesContainer.SelectedDevice.DeviceState = DeviceStateEnum.Active;
+                        _devicesContainer.SelectedDevice.DeviceState = DeviceStateEnum.NormalModeSingle;
                         // Inserted at i+1 after the other steps, so it pushes them down and runs
                         // first, ahead of EnterLoaderMode.
                         _updateFirmwareSteps.Insert(i + 1, IoC.Get<WaitForDeviceInLoaderMode>());

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EcoUpdater
+{
+    public partial class App : Application
+    {
+    }
+}
