@@ -93,7 +93,7 @@ namespace EcoUpdater.StepModels
                     Status = StepStatusEnum.Failed;
                 else
                 {
-                    // Only the Belretix_Cs type is compared; other verification types pass whenever
+                    // Only the CRC_16 type is compared; other verification types pass whenever
                     // the reply length is right.
                     if (_firmwareContainer.Firmware.Verification.VerificationType == Belretix.Configuration.Enums.VerificationDataTypeEnum.CRC_16)
                     {
