@@ -10,8 +10,6 @@ using Xunit;
 
 namespace EcoUpdater.Tests
 {
-    /// <summary>Sets Caliburn.Micro.IoC, so it runs apart from other tests that change process state.</summary>
-    [Collection("Global state")]
     public class DeviceTests
     {
         private static FirmwareInfo Info(ushort devId, uint sw = 0, byte[] signature = null)
