@@ -1,12 +1,30 @@
 using System.Globalization;
+using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Enums;
+using Belretix.Configuration.Models;
+using Belretix.TransmissionProtocols.EcoProtocol;
+using Caliburn.Micro;
+using EcoUpdater.Helpers.Enums;
 using EcoUpdater.Helpers.Extensions;
+using EcoUpdater.Model;
+using EcoUpdater.StepModels;
+using EcoUpdater.Tests.Helpers;
+using I18nResources;
 using Xunit;
 
 namespace EcoUpdater.Tests
 {
     public class AppTests
     {
+        [Fact]
+        public void ErrorDetails4PNamesTheDeviceErrorOrTheStatus()
+        {
+            var reply = new EcoFrame { Data = new byte[] { 0x0A, 0xFF, 0x01 } };
+            Assert.Equal($"{Resources.WriteError4P_BatteryVoltageTooLow}: FF, 01", new ErrorDetails4P(reply).ToString());
+            Assert.Equal($"{Resources.WriteError4P_InvalidCRC}: ", new ErrorDetails4P(Transfer4pStatus.InvalidCrc).ToString());
+            Assert.Equal($"{Resources.WriteError4P_Timeout}: ", new ErrorDetails4P(Transfer4pStatus.NoResponse).ToString());
+        }
+
         [Fact]
         public void DisplayTextComesFromTheResourcesOfTheUiCulture()
         {
@@ -25,6 +43,30 @@ namespace EcoUpdater.Tests
             {
                 CultureInfo.CurrentUICulture = previous;
             }
+        }
+
+        [Fact]
+        public async Task DeviceListFileCreatesModelsWithIdsAddressesAndWaits()
+        {
+            AppHome.Start();
+            await IoC.Get<LoadDevicesFromHexCrypt>().Execute(null);
+
+            // class, name: boot id, normal-mode address, waits before/after an update, master, 4P;
+            // the "DefaultDevice" entry makes none
+            Assert.Equal(new[]
+            {
+                "DefaultEcoMax800Device ecoMAXX800R mod A: 36 45 2000/2000 True False",
+                "DefaultEcoKomDevice ecoMAXX800R panel: 37 50 2000/2000 False False",
+                "DefaultEcoTouch SPARK 820X panel: 56 50 2000/30000 False False",
+                "EcoMax200 ecoMAX200: 02 ED 2000/5000 False False",
+                "DefaultEcoMax2xxDevice ecoMAX250R: 0D ED 2000/2000 False False",
+                "DefaultEcoDevice Eco device: 20 30 2000/2000 False False",
+                "DefaultEcoDevice Eco device 4P: 22 32 2000/2000 False True",
+                "DefaultGazModem2MixedDevice GazModem device: A5 01 2000/2000 False False",
+                "DefaultGazModem2MixedDevice GazModem device 4P: A7 02 2000/2000 False True",
+                "DefaultEcoDeviceLowBaud Lambda module: 28 40 2000/2000 False False",
+            }, IoC.Get<DevicesContainer>().AllDevices.Select(d =>
+                $"{d.GetType().Name} {d.Name}: {d.GetId(DeviceStateEnum.BootModeSingle):X2} {d.GetAddress(DeviceStateEnum.NormalModeSingle):X2} {d.ExtraTimeBeforeUpdate}/{d.ExtraTimeAfterUpdate} {d.IsMaster} {d.WorksWith4P}"));
         }
     }
 }
