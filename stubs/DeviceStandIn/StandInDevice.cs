@@ -18,9 +18,11 @@
  *           FF FF, reserved 00, DevID (2, the boot id; GazModemFrame.FromBytes makes the frame id
  *           DevID + 1 from it and drops frames with fewer than 5 data bytes).
  * A unit takes a request when dst is its address in its mode and id is its id in its mode or FF,
- * or when dst is ED (GazModem: ED or FF) and id is FF; a slave (the panel) takes that broadcast
- * in boot mode only. GazModem frames carry no id. The GazModem device talks GazModem in normal
- * mode and Eco in boot mode; the others talk Eco.
+ * or when dst is ED (GazModem: ED or FF) and id is FF. GazModem frames carry no id. A request
+ * with a password (EnterLoaderMode; GetHwSwVersion with 2 data bytes) is answered only by the
+ * unit whose boot id it names: that is how a broadcast reaches one unit, e.g. the panel, whose
+ * DeviceState in the app is Unknown (address ED, id FF) until it is in its loader. The GazModem
+ * device talks GazModem in normal mode and Eco in boot mode; the others talk Eco.
  *
  * UNITS (as in 001_EcoUpdater/HexCryptDevConf.xml)
  * kind      name                 B_ID  address normal/boot
@@ -40,7 +42,7 @@
  * stays in its bootloader.
  *
  * NORMAL MODE, code: request data -> reply data (empty when not given)
- * 40 GetHwSwVersion: (password, ignored) -> FirmwareInfo block (32): 0 StructVersion 1,
+ * 40 GetHwSwVersion: (password) -> FirmwareInfo block (32): 0 StructVersion 1,
  *    1 HW_Version (4, 0x21), 5 the flash version block (16), 21 DevSignature (4, 28 1D 3F 47:
  *    a firmware for it names the processor signature 47 3F 1D 28), 25 DevID (2, boot id),
  *    27 BootVersion (2, 0x0102), 29 DevAddress (normal address), 30 ProtocolID (0 Eco,
@@ -134,7 +136,7 @@ namespace DeviceStandIn
             {
                 case StandInKind.Master:
                     Unit = new StandInUnit("ecoMAXX800R mod A", 0x36, 0x45, 0xED) { IsMaster = true };
-                    Panel = new StandInUnit("ecoMAXX800R panel", 0x37, 0x50, 0xED) { IsSlave = true };
+                    Panel = new StandInUnit("ecoMAXX800R panel", 0x37, 0x50, 0xED);
                     Unit.Slaves.Add(Panel);
                     break;
                 case StandInKind.GazModem:

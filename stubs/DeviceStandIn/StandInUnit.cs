@@ -61,7 +61,6 @@ namespace DeviceStandIn
         public byte Address { get; }
         public byte BootAddress { get; }
         public bool IsMaster { get; set; }
-        public bool IsSlave { get; set; }
         public bool TalksGazModem { get; set; }
         public bool Works4P { get; set; }
         public List<StandInUnit> Slaves { get; } = new List<StandInUnit>();
@@ -107,7 +106,7 @@ namespace DeviceStandIn
             if (gazModem != (TalksGazModem && !InBootMode))
                 return false;
             bool anyId = gazModem || id == 0xFF;
-            bool broadcast = anyId && (dst == 0xED || gazModem && dst == 0xFF) && (InBootMode || !IsSlave);
+            bool broadcast = anyId && (dst == 0xED || gazModem && dst == 0xFF);
             return broadcast || dst == CurrentAddress && (anyId || id == CurrentId);
         }
 
@@ -154,6 +153,8 @@ namespace DeviceStandIn
             switch (code)
             {
                 case RequestCodeEnum.GetHwSwVersion:
+                    if (data.Length >= 2 && BitConverter.ToUInt16(data, 0) != BootId)
+                        return null;
                     var info = new List<byte>(Info());
                     if (Slaves.Count > 0)
                         info.Add((byte)Slaves.Count);
