@@ -213,8 +213,8 @@ namespace Belretix.Serial
                     {
                         // Stored as a copy so later parsing into the same variable does not alter
                         // what SyncWrite compares.
-                        _lastReceivedFrame = frame.Copy();
                         _eventAggregator.PublishOnUIThread(frame);
+                        _lastReceivedFrame = frame.Copy();
 
                         string msg = string.Empty;
                         rcvntSerialBuffArr.ToList().ForEach(el => msg += el.ToString("X2") + " ");

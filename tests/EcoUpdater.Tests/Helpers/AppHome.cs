@@ -5,7 +5,8 @@ using Caliburn.Micro;
 namespace EcoUpdater.Tests.Helpers
 {
     /// <summary>
-    /// Points HOME at a fresh temporary folder (user settings and Documents live there) and puts
+    /// Points HOME at a fresh temporary folder (user settings in .local/share and Documents live
+    /// there; GetFolderPath gives "" for a folder that does not exist) and puts
     /// the example device list where LoadDevicesFromHexCrypt reads it:
     /// Documents/"EcoUpdater\1.0.0.0"/HexCryptDevConf.xml (one folder name on Linux).
     /// </summary>
@@ -17,6 +18,7 @@ namespace EcoUpdater.Tests.Helpers
         {
             var home = Directory.CreateTempSubdirectory("ecoupdater-home").FullName;
             Environment.SetEnvironmentVariable("HOME", home);
+            Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
             var folder = Path.Combine(home, "Documents", "EcoUpdater\\1.0.0.0");
             Directory.CreateDirectory(folder);
             File.Copy(ExampleDeviceList, Path.Combine(folder, "HexCryptDevConf.xml"));
