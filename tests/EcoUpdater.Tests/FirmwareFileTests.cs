@@ -17,7 +17,7 @@ namespace EcoUpdater.Tests
 
         private static byte[] Pfi(int version, uint hw, uint sw)
         {
-            return PfiWriter.Pfi(version, 0x36, new[] { (0x0000u, Code), (0x0100u, Tail) }, Signature, hw, sw, Date, (0, 0x102));
+            return PfiWriter.Pfi(version, 0x36, new[] { (0x0000u, Code), (0x0100u, Tail) }, Signature, hw, sw, Date, (0, 0x101));
         }
 
         private static BelretixFirmware Load(string path)
@@ -51,7 +51,7 @@ namespace EcoUpdater.Tests
                 Assert.Equal(Signature, firmware.Signature);
                 Assert.Equal(Date, firmware.SW_Date);
                 Assert.Equal(VerificationDataTypeEnum.CRC_16, firmware.Verification.VerificationType);
-                Assert.Equal((0u, 0x102u), (firmware.Verification.VerStartAddr, firmware.Verification.VerEndAddr));
+                Assert.Equal((0u, 0x101u), (firmware.Verification.VerStartAddr, firmware.Verification.VerEndAddr));
                 // CRC over Code, 0xFF up to 0x100, Tail
                 Assert.Equal(new byte[] { 0xEA, 0x46 }, firmware.Verification.VerificationData);
                 Assert.Equal(new[] { "0:0C945C000C94:13AE", "100:AABB:A96F" },

@@ -18,7 +18,7 @@ namespace EcoUpdater.Tests.Helpers
     /// (u16; v4 stores the boot id + 1), cipher 0, compression 0, HW and SW (v3: u16 each; v4: 3
     /// bytes each, big-endian, then 3 reserved), date (i64, DateTime.ToBinary), SW min, SW max
     /// (u16), 6 reserved, verification type (0 none, 8 CRC_16: then start, end (u32) and the CRC
-    /// (u16) of the flash image from start up to end, end excluded, gaps read as 0xFF).
+    /// (u16) of the flash image from start to end, both included, gaps read as 0xFF).
     /// PFI body: sections, each address (u32), size (u16), Crc16 of its data (u16), data.
     /// PFC v2 fields: target (u16), cipher 0, compression 0, SW (u16), verification type 0.
     /// PFC body: for subtypes 2 to 5 one payload (the loader's section at address 0 with that
@@ -56,9 +56,9 @@ namespace EcoUpdater.Tests.Helpers
                 w.Write((byte)(verify == null ? 0 : 8));
                 if (verify is { } range)
                 {
-                    var image = Enumerable.Repeat((byte)0xFF, (int)(range.End - range.Start)).ToArray();
+                    var image = Enumerable.Repeat((byte)0xFF, (int)(range.End - range.Start + 1)).ToArray();
                     foreach (var (address, data) in sections)
-                        for (long a = Math.Max(address, range.Start); a < Math.Min(address + data.Length, range.End); a++)
+                        for (long a = Math.Max(address, range.Start); a <= Math.Min(address + data.Length - 1, range.End); a++)
                             image[a - range.Start] = data[a - address];
                     w.Write(range.Start);
                     w.Write(range.End);
