@@ -15,5 +15,23 @@ namespace EcoUpdater.Tests.Jobs
             Assert.Equal(new[] { "ecoMAXX800R mod A", "ecoMAXX800R panel" }, rig.SelectDevice.DevicesOnLine.Select(d => d.Name));
             Assert.Equal(rig.Device.Unit.SwVersion, rig.SelectDevice.DevicesOnLine[0].FirmwareInfo.SW_Version);
         }
+
+        /// <summary>
+        /// Neither device broadcasts, so detection hears nothing and the search that pings every
+        /// known device lists it.
+        /// </summary>
+        [Theory]
+        [InlineData(StandInKind.Plain)]
+        [InlineData(StandInKind.GazModem)]
+        public async Task SearchListsADeviceThatDoesNotBroadcast(StandInKind kind)
+        {
+            using var rig = new JobRig(kind);
+
+            await rig.ReadDevices();
+
+            var device = Assert.Single(rig.SelectDevice.DevicesOnLine);
+            Assert.Equal(rig.Device.Unit.Name, device.Name);
+            Assert.Equal(rig.Device.Unit.SwVersion, device.FirmwareInfo.SW_Version);
+        }
     }
 }
