@@ -26,8 +26,10 @@ namespace EcoUpdater.Tests.Jobs
             await rig.ReadDevices();
 
             var log = rig.Shell.Infos.Select(i => i.Message).ToList();
+            // On a pty every speed answers: the master is listed at the speed it was first heard.
+            var speed = Assert.Single(rig.Devices.DevicesDetectedForSpeed).Key;
             foreach (var name in new[] { "ecoMAXX800R mod A", "ecoMAXX800R panel" })
-                Assert.Contains(log, m => m.StartsWith($"{Resources.DeviceFound}: {name}") && m.Contains($"Port: {rig.Cable.EndA} Baudrate: 115200"));
+                Assert.Contains(log, m => m.StartsWith($"{Resources.DeviceFound}: {name}") && m.Contains($"Port: {rig.Cable.EndA} Baudrate: {speed} "));
             Assert.Equal($"EcoUpdater {typeof(ShellViewModel).Assembly.GetName().Version}", rig.Shell.AppTitle);
             Assert.Contains(TransmissionStatesEnum.Sending, seen);
             Assert.Contains(TransmissionStatesEnum.Receiving, seen);
