@@ -206,7 +206,7 @@ namespace Belretix.Serial
                         _inputBuffer.RemoveRange(0, matchedCnt);
                         // Example: 12 bytes with 8 consumed leaves 4, so parsing continues;
                         // consuming all 8 of 8 gives 0 and stops.
-                        matchedCnt = _inputBuffer.Count - matchedCnt;
+                        matchedCnt = _inputBuffer.Count;
                     }
 
                     if (frame != null)
