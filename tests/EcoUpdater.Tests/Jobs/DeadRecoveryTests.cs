@@ -3,6 +3,7 @@ using Belretix.Serial;
 using Caliburn.Micro;
 using DeviceStandIn;
 using EcoUpdater.Helpers.Enums;
+using EcoUpdater.Helpers.Extensions;
 using EcoUpdater.StepModels;
 using EcoUpdater.ViewModels;
 using Xunit;
@@ -24,6 +25,7 @@ namespace EcoUpdater.Tests.Jobs
             IoC.Get<IEventAggregator>().PublishOnUIThread(AppModesEnum.DeadRecovery);
             await serial.Open(rig.SelectDevice.SelectedPortName);
             Assert.IsType<SelectFirmwareViewModel>(rig.Shell.ActiveItem);
+            Assert.EndsWith(" " + AppModesEnum.DeadRecovery.DisplayText(), rig.Shell.AppTitle);
             // While the user browses, the screen left closes the port (OnDeactivate); the first
             // update step opens it again.
             await JobRig.Until(() => !serial.SerialPort.IsOpen, 2);
