@@ -211,9 +211,9 @@ namespace Belretix.Serial
 
                     if (frame != null)
                     {
+                        _eventAggregator.PublishOnUIThread(frame);
                         // Stored as a copy so later parsing into the same variable does not alter
                         // what SyncWrite compares.
-                        _eventAggregator.PublishOnUIThread(frame);
                         _lastReceivedFrame = frame.Copy();
 
                         string msg = string.Empty;
