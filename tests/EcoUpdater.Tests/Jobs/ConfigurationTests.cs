@@ -1,7 +1,5 @@
-using System.Collections.Specialized;
 using System.Text;
 using DeviceStandIn;
-using EcoUpdater.Properties;
 using EcoUpdater.Tests.Helpers;
 using EcoUpdater.ViewModels;
 using Xunit;
@@ -70,20 +68,12 @@ namespace EcoUpdater.Tests.Jobs
         };
 
         /// <summary>
-        /// Selects the first device read, remembers the file for it as the program does, and goes
-        /// on to the firmware screen, which loads it.
+        /// Selects the first device read with the file remembered for it and waits until the
+        /// firmware screen has loaded it.
         /// </summary>
         private static async Task<SelectFirmwareViewModel> ToFirmwareScreen(JobRig rig, string file)
         {
-            var device = rig.SelectDevice.DevicesOnLine[0];
-            var info = device.FirmwareInfo;
-            Settings.Default.AllReadedFirmwares = new StringCollection
-            {
-                $"{info.DevID:X4}|{info.DevSignature[0]:X2}{info.DevSignature[1]:X2}{info.DevSignature[2]:X2}|{file}"
-            };
-            rig.SelectDevice.SelectedDevice = device;
-            rig.Shell.NextView();
-            var screen = (SelectFirmwareViewModel)rig.Shell.ActiveItem;
+            var screen = rig.ToFirmwareScreen(rig.SelectDevice.DevicesOnLine[0], file);
             Assert.True(await JobRig.Until(() => screen.FilePath == file, 10));
             return screen;
         }

@@ -1,7 +1,10 @@
+using System.Collections.Specialized;
+using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Models;
 using Belretix.Serial;
 using Caliburn.Micro;
 using DeviceStandIn;
+using EcoUpdater.Properties;
 using EcoUpdater.Tests.Helpers;
 using EcoUpdater.ViewModels;
 
@@ -43,6 +46,20 @@ namespace EcoUpdater.Tests.Jobs
         public Task ReadDevices()
         {
             return SelectDevice.ReadDevicesTask(CancellationToken.None);
+        }
+
+        /// <summary>
+        /// Remembers the file for the device as SaveFirmwareFilePath stores it ("DevID X4|first
+        /// three DevSignature bytes X2|path"), selects the device and presses Next: the firmware
+        /// screen then loads the file.
+        /// </summary>
+        public SelectFirmwareViewModel ToFirmwareScreen(DefaultDevice device, string file)
+        {
+            var signature = string.Concat(device.FirmwareInfo.DevSignature.Take(3).Select(b => b.ToString("X2")));
+            Settings.Default.AllReadedFirmwares = new StringCollection { $"{device.FirmwareInfo.DevID:X4}|{signature}|{file}" };
+            SelectDevice.SelectedDevice = device;
+            Shell.NextView();
+            return IoC.Get<SelectFirmwareViewModel>();
         }
 
         /// <summary>

@@ -1,9 +1,7 @@
-using System.Collections.Specialized;
 using Belretix.Serial;
 using Caliburn.Micro;
 using DeviceStandIn;
 using EcoUpdater.Helpers.Enums;
-using EcoUpdater.Properties;
 using EcoUpdater.StepModels;
 using EcoUpdater.ViewModels;
 using Xunit;
@@ -86,14 +84,7 @@ namespace EcoUpdater.Tests.Jobs
         private static async Task StartUpdate(JobRig rig, string deviceName, string file)
         {
             await rig.ReadDevices();
-            var device = rig.SelectDevice.DevicesOnLine.Single(d => d.Name == deviceName);
-            var info = device.FirmwareInfo;
-            Settings.Default.AllReadedFirmwares = new StringCollection
-            {
-                $"{info.DevID:X4}|{info.DevSignature[0]:X2}{info.DevSignature[1]:X2}{info.DevSignature[2]:X2}|{file}"
-            };
-            rig.SelectDevice.SelectedDevice = device;
-            rig.Shell.NextView();
+            rig.ToFirmwareScreen(rig.SelectDevice.DevicesOnLine.Single(d => d.Name == deviceName), file);
             // Next as a person would press it: after the file is loaded and the device screen has
             // closed the port on leaving (its OnDeactivate is not awaited).
             Assert.True(await JobRig.Until(() => rig.Firmware.Firmware?.PagedFirmware.Count > 0 && rig.Shell.NavigationModel.NextEnabled
