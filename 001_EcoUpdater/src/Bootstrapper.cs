@@ -7,7 +7,6 @@ using Belretix.Configuration.Models;
 using Belretix.Logger;
 using Belretix.Serial;
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
 
@@ -30,7 +29,6 @@ namespace EcoUpdater
             _container = new SimpleContainer();
             var eventAggregator = new EventAggregator();
 
-            _container.Instance(_container);
             _container.Instance<IEventAggregator>(eventAggregator);
             _container.Instance<ILogger>(new Logger(null, eventAggregator));
             _container.Singleton<SerialCommunication>();
@@ -86,16 +84,6 @@ namespace EcoUpdater
         protected override object GetInstance(Type service, string key)
         {
             return _container.GetInstance(service, key) ?? throw new InvalidOperationException("Could not locate any instances of " + service);
-        }
-
-        protected override IEnumerable<object> GetAllInstances(Type service)
-        {
-            return _container.GetAllInstances(service);
-        }
-
-        protected override void BuildUp(object instance)
-        {
-            _container.BuildUp(instance);
         }
 
         /// <summary>

@@ -20,11 +20,6 @@ namespace Caliburn.Micro
             _onUIThread = onUIThread;
         }
 
-        public static void ResetWithoutDispatcher()
-        {
-            _onUIThread = null;
-        }
-
         public static void OnUIThread(this Action action)
         {
             var onUIThread = _onUIThread;

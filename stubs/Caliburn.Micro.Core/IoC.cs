@@ -1,7 +1,5 @@
 // Stand-in for Caliburn.Micro (not served on this NuGet): only the members EcoUpdater calls.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace Caliburn.Micro
 {
@@ -13,20 +11,9 @@ namespace Caliburn.Micro
         public static Func<Type, string, object> GetInstance = (service, key) =>
             throw new InvalidOperationException("IoC is not initialized.");
 
-        public static Func<Type, IEnumerable<object>> GetAllInstances = service =>
-            throw new InvalidOperationException("IoC is not initialized.");
-
-        public static Action<object> BuildUp = instance =>
-            throw new InvalidOperationException("IoC is not initialized.");
-
         public static T Get<T>(string key = null)
         {
             return (T)GetInstance(typeof(T), key);
-        }
-
-        public static IEnumerable<T> GetAll<T>()
-        {
-            return GetAllInstances(typeof(T)).Cast<T>();
         }
     }
 }

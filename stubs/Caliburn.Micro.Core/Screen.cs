@@ -1,11 +1,6 @@
 // Stand-in for Caliburn.Micro (not served on this NuGet): only the members EcoUpdater calls.
 namespace Caliburn.Micro
 {
-    public interface IHaveDisplayName
-    {
-        string DisplayName { get; set; }
-    }
-
     public interface IActivate
     {
         bool IsActive { get; }
@@ -18,7 +13,7 @@ namespace Caliburn.Micro
         void Deactivate(bool close);
     }
 
-    public interface IScreen : IHaveDisplayName, IActivate, IDeactivate, INotifyPropertyChangedEx
+    public interface IScreen : IActivate, IDeactivate, INotifyPropertyChangedEx
     {
     }
 
@@ -28,24 +23,8 @@ namespace Caliburn.Micro
     /// </summary>
     public class Screen : PropertyChangedBase, IScreen
     {
-        private string _displayName;
         private bool _isActive;
         private bool _isInitialized;
-
-        public Screen()
-        {
-            _displayName = GetType().FullName;
-        }
-
-        public virtual string DisplayName
-        {
-            get { return _displayName; }
-            set
-            {
-                _displayName = value;
-                NotifyOfPropertyChange(nameof(DisplayName));
-            }
-        }
 
         public bool IsActive
         {

@@ -66,29 +66,9 @@ namespace Caliburn.Micro
             return this;
         }
 
-        public SimpleContainer Singleton<TService, TImplementation>(string key = null)
-            where TImplementation : TService
-        {
-            RegisterSingleton(typeof(TService), key, typeof(TImplementation));
-            return this;
-        }
-
         public SimpleContainer PerRequest<TImplementation>(string key = null)
         {
             RegisterPerRequest(typeof(TImplementation), key, typeof(TImplementation));
-            return this;
-        }
-
-        public SimpleContainer PerRequest<TService, TImplementation>(string key = null)
-            where TImplementation : TService
-        {
-            RegisterPerRequest(typeof(TService), key, typeof(TImplementation));
-            return this;
-        }
-
-        public SimpleContainer Handler<TService>(Func<SimpleContainer, object> handler)
-        {
-            RegisterHandler(typeof(TService), null, handler);
             return this;
         }
 
@@ -97,9 +77,7 @@ namespace Caliburn.Micro
             Entry entry;
             lock (_entries)
             {
-                if (service == null)
-                    entry = _entries.FirstOrDefault(e => e.Key == key);
-                else if (key == null)
+                if (key == null)
                     entry = _entries.FirstOrDefault(e => e.Service == service && e.Key == null)
                         ?? _entries.FirstOrDefault(e => e.Service == service);
                 else
@@ -107,32 +85,6 @@ namespace Caliburn.Micro
             }
 
             return entry?.Create(this);
-        }
-
-        public IEnumerable<object> GetAllInstances(Type service)
-        {
-            Entry[] entries;
-            lock (_entries)
-            {
-                entries = _entries.Where(e => e.Service == service).ToArray();
-            }
-
-            return entries.Select(e => e.Create(this)).ToArray();
-        }
-
-        /// <summary>
-        /// Sets each public read-write property of interface type that has a registration.
-        /// </summary>
-        public void BuildUp(object instance)
-        {
-            var properties = instance.GetType().GetProperties()
-                .Where(p => p.CanRead && p.CanWrite && p.PropertyType.IsInterface);
-            foreach (var property in properties)
-            {
-                var value = GetAllInstances(property.PropertyType).FirstOrDefault();
-                if (value != null)
-                    property.SetValue(instance, value, null);
-            }
         }
 
         private object BuildInstance(Type type)

@@ -1,6 +1,5 @@
 // Stand-in for Caliburn.Micro (not served on this NuGet): only the members EcoUpdater calls.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
@@ -24,8 +23,6 @@ namespace Caliburn.Micro
             _isInitialized = true;
 
             IoC.GetInstance = GetInstance;
-            IoC.GetAllInstances = GetAllInstances;
-            IoC.BuildUp = BuildUp;
             Configure();
 
             // PresentationFramework is loaded once a WPF Application has been created (App.xaml);
@@ -41,15 +38,6 @@ namespace Caliburn.Micro
         protected virtual object GetInstance(Type service, string key)
         {
             return Activator.CreateInstance(service);
-        }
-
-        protected virtual IEnumerable<object> GetAllInstances(Type service)
-        {
-            return new[] { Activator.CreateInstance(service) };
-        }
-
-        protected virtual void BuildUp(object instance)
-        {
         }
 
         /// <summary>

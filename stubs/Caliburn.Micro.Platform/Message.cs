@@ -12,15 +12,14 @@ namespace Caliburn.Micro
 {
     /// <summary>
     /// cal:Message.Attach calls a public method of the element's DataContext when an event fires.
-    /// Forms, several separated by ';': "Method", "Method($source)",
-    /// "[Event Name] = [Action Method]", "[Event Name] = [Action Method($source)]".
-    /// Without [Event], the element's default event is used (Click for buttons and menu items,
-    /// PasswordChanged, TextChanged, SelectionChanged, otherwise Loaded). $source passes the element.
+    /// Forms, several separated by ';': "Method", "Method($source)". The element's default event
+    /// is used (Click for buttons and menu items, PasswordChanged, TextChanged, SelectionChanged,
+    /// otherwise Loaded). $source passes the element.
     /// </summary>
     public static class Message
     {
         private static readonly Regex Pattern = new Regex(
-            @"^\s*(?:\[\s*Event\s+(?<event>\w+)\s*\]\s*=\s*\[\s*Action\s+)?(?<method>\w+)\s*(?:\(\s*(?<source>\$source)?\s*\))?\s*\]?\s*$",
+            @"^\s*(?<method>\w+)\s*(?:\(\s*(?<source>\$source)?\s*\))?\s*$",
             RegexOptions.IgnoreCase);
 
         public static readonly DependencyProperty AttachProperty = DependencyProperty.RegisterAttached(
@@ -49,7 +48,7 @@ namespace Caliburn.Micro
                 if (!match.Success)
                     throw new FormatException($"Cannot parse Message.Attach \"{part}\".");
 
-                var eventName = match.Groups["event"].Success ? match.Groups["event"].Value : DefaultEvent(element);
+                var eventName = DefaultEvent(element);
                 var eventInfo = element.GetType().GetEvent(eventName);
                 if (eventInfo == null)
                     throw new InvalidOperationException($"{element.GetType().Name} has no event {eventName}.");

@@ -131,7 +131,6 @@ namespace DeviceStandIn
 
         public StandInDevice(string portPath, StandInKind kind)
         {
-            Kind = kind;
             switch (kind)
             {
                 case StandInKind.Master:
@@ -152,8 +151,6 @@ namespace DeviceStandIn
             Units = Panel == null ? new[] { Unit } : new[] { Unit, Panel };
             _port = new SerialPort(portPath, 115200) { ReadTimeout = 50, WriteTimeout = 500 };
         }
-
-        public StandInKind Kind { get; }
 
         /// <summary>The device chosen at start (for a master, the master itself).</summary>
         public StandInUnit Unit { get; }

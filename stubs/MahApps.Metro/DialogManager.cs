@@ -10,8 +10,7 @@ namespace MahApps.Metro.Controls.Dialogs
     {
         Affirmative = 0,
         AffirmativeAndNegative = 1,
-        AffirmativeAndNegativeAndSingleAuxiliary = 2,
-        AffirmativeAndNegativeAndDoubleAuxiliary = 3
+        AffirmativeAndNegativeAndSingleAuxiliary = 2
     }
 
     public enum MessageDialogResult
@@ -19,8 +18,7 @@ namespace MahApps.Metro.Controls.Dialogs
         Canceled = -1,
         Negative = 0,
         Affirmative = 1,
-        FirstAuxiliary,
-        SecondAuxiliary
+        FirstAuxiliary
     }
 
     public class MetroDialogSettings
@@ -30,8 +28,6 @@ namespace MahApps.Metro.Controls.Dialogs
         public string NegativeButtonText { get; set; } = "Cancel";
 
         public string FirstAuxiliaryButtonText { get; set; } = "Cancel";
-
-        public string SecondAuxiliaryButtonText { get; set; } = "Cancel";
     }
 
     public static class DialogManager
@@ -94,11 +90,8 @@ namespace MahApps.Metro.Controls.Dialogs
             AddButton(settings.AffirmativeButtonText, "OK", MessageDialogResult.Affirmative);
             if (style != MessageDialogStyle.Affirmative)
                 AddButton(settings.NegativeButtonText, "Cancel", MessageDialogResult.Negative);
-            if (style == MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary
-                || style == MessageDialogStyle.AffirmativeAndNegativeAndDoubleAuxiliary)
+            if (style == MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary)
                 AddButton(settings.FirstAuxiliaryButtonText, "Cancel", MessageDialogResult.FirstAuxiliary);
-            if (style == MessageDialogStyle.AffirmativeAndNegativeAndDoubleAuxiliary)
-                AddButton(settings.SecondAuxiliaryButtonText, "Cancel", MessageDialogResult.SecondAuxiliary);
 
             var content = new StackPanel { Margin = new Thickness(16) };
             content.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });

@@ -1,5 +1,3 @@
-using Caliburn.Micro;
-
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EcoUpdater.Tests.Helpers
@@ -31,7 +29,6 @@ namespace EcoUpdater.Tests.Helpers
         public static void Start()
         {
             Prepare();
-            Execute.ResetWithoutDispatcher();
             new Bootstrapper();
         }
 
