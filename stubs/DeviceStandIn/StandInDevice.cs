@@ -46,7 +46,8 @@
  *    1 HW_Version (4, 0x21), 5 the flash version block (16), 21 DevSignature (4, 28 1D 3F 47:
  *    a firmware for it names the processor signature 47 3F 1D 28), 25 DevID (2, boot id),
  *    27 BootVersion (2, 0x0102), 29 DevAddress (normal address), 30 ProtocolID (0 Eco,
- *    1 GazModem), 31 reserved 0. A master adds a slave count (1) and one block per slave.
+ *    1 GazModem), 31 reserved 0. A master adds a slave count (1), even when it has no slave,
+ *    and one block per slave.
  * 60 EnterLoaderMode: password (2, the boot id) -> ; the unit is in boot mode afterwards.
  * 18 CalmDownMasterEcoMax / 19 LetTalkMasterEcoMax (master only): -> ; stops / resumes its
  *    broadcasts.

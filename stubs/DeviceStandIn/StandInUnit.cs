@@ -155,7 +155,7 @@ namespace DeviceStandIn
                     if (data.Length >= 2 && BitConverter.ToUInt16(data, 0) != BootId)
                         return null;
                     var info = new List<byte>(Info());
-                    if (Slaves.Count > 0)
+                    if (IsMaster)
                         info.Add((byte)Slaves.Count);
                     Slaves.ForEach(s => info.AddRange(s.Info()));
                     return Reply(code, info.ToArray());
