@@ -23,6 +23,7 @@ namespace DeviceStandIn
         private const int ProfileParams = 2;
         private const int PartSize = 128;
         private const int MaxFileSize = 0x48000;
+        private static readonly TimeSpan QuietAfterRestart = TimeSpan.FromSeconds(6);
         private static readonly byte[] EraseEepromKey = { 0x50, 0x4C, 0x55, 0x4D };
 
         private readonly byte[] _flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
@@ -69,8 +70,6 @@ namespace DeviceStandIn
         public bool Calm { get; private set; }
         public bool Announcing { get; private set; }
         public DateTime QuietUntil { get; private set; }
-        public TimeSpan QuietAfterRestart { get; set; } = TimeSpan.FromSeconds(6);
-        public int Restarts { get; private set; }
         public ushort CurrentId => InBootMode ? BootId : NormalId;
         public byte CurrentAddress => InBootMode ? BootAddress : Address;
 
@@ -156,7 +155,7 @@ namespace DeviceStandIn
                     if (data.Length >= 2 && BitConverter.ToUInt16(data, 0) != BootId)
                         return null;
                     var info = new List<byte>(Info());
-                    if (Slaves.Count > 0)
+                    if (IsMaster)
                         info.Add((byte)Slaves.Count);
                     Slaves.ForEach(s => info.AddRange(s.Info()));
                     return Reply(code, info.ToArray());
@@ -318,7 +317,6 @@ namespace DeviceStandIn
             InBootMode = Announcing = SwVersion == uint.MaxValue;
             Calm = false;
             QuietUntil = DateTime.UtcNow + QuietAfterRestart;
-            Restarts++;
         }
     }
 }
