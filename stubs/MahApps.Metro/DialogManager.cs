@@ -34,14 +34,14 @@ namespace MahApps.Metro.Controls.Dialogs
     {
         /// <summary>
         /// Shows a modal window owned by <paramref name="window"/> with the message and the
-        /// buttons the style asks for, and returns the one pressed; Canceled when closed
-        /// otherwise (Escape, the close box). Enter presses the affirmative button.
+        /// buttons the style asks for, and returns the one pressed; Negative, as the declining
+        /// button, when closed otherwise (Escape, the close box). Enter presses the affirmative button.
         /// </summary>
         public static Task<MessageDialogResult> ShowMessageAsync(this MetroWindow window, string title, string message,
             MessageDialogStyle style = MessageDialogStyle.Affirmative, MetroDialogSettings settings = null)
         {
             settings = settings ?? new MetroDialogSettings();
-            var result = MessageDialogResult.Canceled;
+            var result = MessageDialogResult.Negative;
 
             var dialog = new Window
             {
