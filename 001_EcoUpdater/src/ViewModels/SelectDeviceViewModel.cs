@@ -222,9 +222,9 @@ namespace EcoUpdater.ViewModels
             // A new token source is made for each read, so a Cancel from an earlier read does not
             // stop this one.
             _cancellationTokenSource = new CancellationTokenSource();
-            // Alt+Shift held without Ctrl enters recovery mode. The scan is skipped entirely, the
-            // app moves on to the next step and the port is left open.
-            if ((Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift && (Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.Control)
+            // Alt+Shift held without Ctrl, or a start with --dead-recovery, enters recovery mode.
+            // The scan is skipped entirely, the app moves on to the next step and the port is left open.
+            if (IoC.Get<AppStartConfiguration>().DeadRecovery || (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift && (Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.Control)
             {
                 IoC.Get<FirmwareConfigurationContainer>().DeadRecovery = true;
                 _eventAggregator.PublishOnUIThread(NavigationModeEnum.Next);
