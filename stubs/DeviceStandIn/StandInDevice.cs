@@ -43,8 +43,8 @@
  *
  * NORMAL MODE, code: request data -> reply data (empty when not given)
  * 40 GetHwSwVersion: (password) -> FirmwareInfo block (32): 0 StructVersion 1,
- *    1 HW_Version (4, 0x21), 5 the flash version block (16), 21 DevSignature (4, 28 1D 3F 47:
- *    a firmware for it names the processor signature 47 3F 1D 28), 25 DevID (2, boot id),
+ *    1 HW_Version (4, 0x21), 5 the flash version block (16), 21 DevSignature (4, 47 3F 1D 28:
+ *    a firmware for it names the processor signature 28 1D 3F 47), 25 DevID (2, boot id),
  *    27 BootVersion (2, 0x0102), 29 DevAddress (normal address), 30 ProtocolID (0 Eco,
  *    1 GazModem), 31 reserved 0. A master adds a slave count (1), even when it has no slave,
  *    and one block per slave.

@@ -17,7 +17,7 @@ namespace DeviceStandIn
         public const int VersionBlockLength = 16;
         public const uint HwVersion = 0x21;
         public const ushort BootVersion = 0x0102;
-        public static readonly byte[] Signature = { 0x28, 0x1D, 0x3F, 0x47 };
+        public static readonly byte[] Signature = { 0x47, 0x3F, 0x1D, 0x28 };
         public static readonly byte[] Details4P = { 1, 128, 0, 0x06, 0, 0, 0, 0, 0, 0, 0, 0, 0x80, 0x04, 0, 0xE8, 0x03, 3 };
 
         private const int ProfileParams = 2;

@@ -75,7 +75,7 @@ namespace EcoUpdater.Tests.Jobs
             var versionBlock = BitConverter.GetBytes(sw).Concat(BitConverter.GetBytes(date.ToBinary()))
                 .Concat(BitConverter.GetBytes((ushort)0)).Concat(BitConverter.GetBytes((ushort)0xFFFF));
             var sections = new[] { (0x000u, Bytes(256)), (0x100u, versionBlock.Concat(Bytes(240)).ToArray()), (0x200u, Bytes(256)) };
-            var pfi = PfiWriter.Pfi(3, target, sections, new byte[] { 0x47, 0x3F, 0x1D, 0x28 }, 0x21, sw, date, (0, 0x2FF), 0, 0xFFFF);
+            var pfi = PfiWriter.Pfi(3, target, sections, new byte[] { 0x28, 0x1D, 0x3F, 0x47 }, 0x21, sw, date, (0, 0x2FF), 0, 0xFFFF);
             return PfiWriter.Save(new[] { pfi }.Concat(extraRecords).ToArray());
         }
 

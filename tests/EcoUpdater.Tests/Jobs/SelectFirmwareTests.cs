@@ -22,6 +22,7 @@ namespace EcoUpdater.Tests.Jobs
             Assert.Same(screen, rig.Shell.ActiveItem);
             Assert.Equal("ecoMAXX800R mod A", screen.FirmwareDisplayInfo.DeviceName);
             Assert.Equal("2.3", screen.FirmwareDisplayInfo.SwVersionDisplay);
+            Assert.Equal("LPC1788", screen.FirmwareDisplayInfo.ProcNameDisplay);
             Assert.Equal(file, screen.FilePath);
             Assert.Equal(file, Settings.Default.LastFirmware);
 
