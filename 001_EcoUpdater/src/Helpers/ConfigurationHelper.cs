@@ -3,6 +3,7 @@ using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Enums;
 using Belretix.Configuration.Models;
 using Belretix.Devices.DeviceModels;
+using ObjectExtensions.Copy;
 
 namespace EcoUpdater.Helpers
 {
@@ -26,7 +27,13 @@ namespace EcoUpdater.Helpers
             
             foreach (var device in devicesContainer.AllDevices)
                 if (device.GetId() == targetDevice)
-                    return device;
+                {
+                    // A copy carries the firmware info, so the shared device in the container is
+                    // not changed.
+                    var foundDevice = device.Copy();
+                    foundDevice.FirmwareInfo = configurationContainer.Firmware;
+                    return foundDevice;
+                }
 
             // No known device matches the id, so an UnknownDevice carrying the id and the firmware
             // info is returned instead of null.
