@@ -49,7 +49,7 @@ namespace EcoUpdater.Tests.Jobs
             }
             finally
             {
-                IoC.Get<SerialCommunication>().Close().Wait();
+                await IoC.Get<SerialCommunication>().Close();
                 Run("umount", "/dev/ttyS0");
             }
         }
