@@ -51,6 +51,11 @@ namespace EcoUpdater.Tests
                 Assert.True(FrameParser.TryParse(built.Take(received).ToList(), out IFrame frame) <= 0);
                 Assert.Null(frame);
             }
+
+            // A GazModem frame's function byte is a start byte value too; part of one still waits.
+            var gazModem = GazModemFrameBuilder.Build(new EcoMax200(), new byte[8], RequestCodeEnum.GetHwSwVersion, DeviceStateEnum.NormalModeSingle).ToBytes();
+            Assert.Equal(-1, GazModemFrame.TryParse(gazModem.Take(12).ToList(), out IFrame partial));
+            Assert.Null(partial);
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace Belretix.TransmissionProtocols.EcoProtocol
             if (res.Id > 0xFB)
             {
                 res.Id = (ushort)(res.Id + (bytes.GetRange(6, 1)[0] << 8));
+                res.ProtocolVersion = bytes.GetRange(6, 1).ToArray();
             }
             else
             {

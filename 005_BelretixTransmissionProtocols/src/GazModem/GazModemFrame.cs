@@ -42,6 +42,9 @@ namespace Belretix.TransmissionProtocols.GazModem
             bytes.AddRange(SourceAddress);
             bytes.Add(Function);
 
+            if (SubFunction != null)
+                bytes.AddRange(SubFunction);
+
             if (Data != null)
                 bytes.AddRange(Data);
 
@@ -108,16 +111,9 @@ namespace Belretix.TransmissionProtocols.GazModem
             locLength |= buffer[startOfFrame + 1];
             var len = startOfFrame + locLength;
 
+            // The frame is not all in yet: wait for the rest, whatever its payload holds.
             if (len > buffer.Count)
-            {
-                var startFrom = (startOfFrame + 1) >= buffer.Count() ? startOfFrame : startOfFrame + 1;
-                var secondFrame = buffer.FindIndex(startFrom, x => x == GazModemFrame.StartByteValue);
-
-                if (secondFrame != 0)
-                    return secondFrame;
-                else
-                    return res;
-            }
+                return res;
 
             if (locLength < 12 || buffer[len - 1] != GazModemFrame.EndByteValue)
             {
