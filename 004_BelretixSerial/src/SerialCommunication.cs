@@ -143,10 +143,10 @@ namespace Belretix.Serial
                 await Task.Delay(1);
                 if (_timerTimeout && _lastReceivedFrame == null)
                     return false;
-                // After timeout with some other frame received, the loop ends and true is returned
-                // even though the function code did not match.
+                // After timeout with some other frame received the expected reply still never
+                // came, so false is returned as well.
                 if (_timerTimeout && _lastReceivedFrame != null)
-                    break;
+                    return false;
  
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -273,9 +273,9 @@ namespace Belretix.Serial
             {
                 // WMI query over Plug and Play devices; captions such as "USB Serial Device
                 // (COM3)" give both the port and its device name.
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
-
-                foreach (ManagementBaseObject mbo in mos.Get())
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity"))
+                using (ManagementObjectCollection devices = mos.Get())
+                foreach (ManagementBaseObject mbo in devices)
                 {
                     string name;
                     try
@@ -439,6 +439,8 @@ namespace Belretix.Serial
             catch (Exception ex)
             {
                 // On a failed write the port is closed, so the next write triggers a reopen.
+                // The handler is detached as Close does, so the reopen attaches it only once.
+                SerialPort.DataReceived -= _dataReceivedHandler;
                 if (SerialPort.IsOpen)
                     SerialPort.Close();
                 _logger.Error(ex);

@@ -91,8 +91,7 @@
  *
  * UNASKED FRAMES (Eco, dst FF, every 200 ms)
  * The master in normal mode, unless calmed down: src 45, id 37, function 81
- * (MasterIdentificator), no data. It keeps quiet for 6 s after a restart, since LeaveLoaderMode
- * counts any frame within its 5 s as an answer.
+ * (MasterIdentificator), no data, also while LeaveLoaderMode waits for the answer it never gets.
  * A unit in its bootloader after a restart with no application: src its boot address, id its boot
  * id, function 83 (MasterLoaderMode), no data, until it is spoken to.
  */
@@ -261,7 +260,7 @@ namespace DeviceStandIn
             {
                 if (unit.InBootMode && unit.Announcing)
                     Send(EcoBytes(0xFF, unit.BootAddress, unit.BootId, (byte)ResponseCodeEnum.MasterLoaderMode, new byte[0]));
-                else if (!unit.InBootMode && unit.IsMaster && !unit.Calm && DateTime.UtcNow >= unit.QuietUntil)
+                else if (!unit.InBootMode && unit.IsMaster && !unit.Calm)
                     Send(EcoBytes(0xFF, unit.Address, unit.NormalId, (byte)ResponseCodeEnum.MasterIdentificator, new byte[0]));
             }
         }

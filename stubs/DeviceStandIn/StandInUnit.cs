@@ -23,7 +23,6 @@ namespace DeviceStandIn
         private const int ProfileParams = 2;
         private const int PartSize = 128;
         private const int MaxFileSize = 0x48000;
-        private static readonly TimeSpan QuietAfterRestart = TimeSpan.FromSeconds(6);
         private static readonly byte[] EraseEepromKey = { 0x50, 0x4C, 0x55, 0x4D };
 
         private readonly byte[] _flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
@@ -69,7 +68,6 @@ namespace DeviceStandIn
         public bool InBootMode { get; private set; }
         public bool Calm { get; private set; }
         public bool Announcing { get; private set; }
-        public DateTime QuietUntil { get; private set; }
         public ushort CurrentId => InBootMode ? BootId : NormalId;
         public byte CurrentAddress => InBootMode ? BootAddress : Address;
 
@@ -316,7 +314,6 @@ namespace DeviceStandIn
         {
             InBootMode = Announcing = SwVersion == uint.MaxValue;
             Calm = false;
-            QuietUntil = DateTime.UtcNow + QuietAfterRestart;
         }
     }
 }

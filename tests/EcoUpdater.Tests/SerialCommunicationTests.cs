@@ -15,7 +15,7 @@ namespace EcoUpdater.Tests
     public class SerialCommunicationTests
     {
         [Fact]
-        public async Task EveryWholeFrameOfOneReadIsPublished()
+        public async Task EveryWholeFrameOfOneReadIsPublishedButAnswersNoOtherRequest()
         {
             using var cable = new VirtualCable();
             var aggregator = new EventAggregator();
@@ -33,6 +33,8 @@ namespace EcoUpdater.Tests
                 other.Open();
                 other.Write(bytes.ToArray(), 0, bytes.Count);
                 Assert.True(await JobRig.Until(() => frames.Count == 3, 5));
+                // Those frames are stored, but none answers this request, which gets no reply.
+                Assert.False(await serial.SyncWrite(EcoFrameBuilder.Build(device, null, RequestCodeEnum.GetHwSwVersion, DeviceStateEnum.NormalModeSingle), 2, 100));
             }
             await serial.Close();
         }
