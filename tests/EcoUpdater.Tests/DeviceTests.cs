@@ -79,6 +79,8 @@ namespace EcoUpdater.Tests
                 Assert.False(DeviceHelpers.PermissionForIncompatible_zenrovia800R2(Info(spark.GetId()), Firmware(ecoMaxx.GetId(), 0x5CFF)));
                 Assert.True(DeviceHelpers.PermissionForIncompatible_zenrovia800R2(Info(ecoMaxx.GetId(), 0x5D00), Firmware(spark.GetId())));
                 Assert.False(DeviceHelpers.PermissionForIncompatible_zenrovia800R2(Info(ecoMaxx.GetId(), 0x5CFF), Firmware(spark.GetId())));
+                // A file with no software version has no frame version to allow it.
+                Assert.False(DeviceHelpers.PermissionForIncompatible_zenrovia800R2(Info(spark.GetId()), new BelretixFirmware { TargetDevice = ecoMaxx.GetId() }));
             }
             Assert.False(DeviceHelpers.PermissionForIncompatible_zenrovia800R2(Info(new SPARK_820X_modA().GetId()), Firmware(new EcoMaxx800R_panel().GetId(), 0x5D00)));
         }
@@ -126,6 +128,8 @@ namespace EcoUpdater.Tests
             var all = container.AllDevicesForSpeed;
             Assert.Equal(new DefaultDevice[] { detected, other }, all[115200]);
             Assert.Equal(new DefaultDevice[] { slow }, all[19200]);
+            // The detected lists stay as they were.
+            Assert.Equal(new DefaultDevice[] { detected }, container.DevicesDetectedForSpeed[115200]);
         }
 
         [Fact]

@@ -44,8 +44,10 @@ namespace EcoUpdater.Tests
             Assert.Equal(0x010203u, v4.HW_Version);
             Assert.Equal(0x5D1203u, v4.SW_Version);
             Assert.Equal(new[] { 3 }, Enumerable.Range(0, 64).Where(i => v4.FileMask[i]));
+            // A configuration record may come first; the firmware record is read where it starts.
+            var afterPfc = Load(PfiWriter.Save(PfiWriter.Pfc(2, 0x36, 0x0102, new byte[] { 1, 2, 3 }), Pfi(3, 0x0102, 0x12)));
 
-            foreach (var firmware in new[] { v3, v4 })
+            foreach (var firmware in new[] { v3, v4, afterPfc })
             {
                 Assert.Equal(0x36, firmware.TargetDevice);
                 Assert.Equal(Signature, firmware.Signature);
@@ -95,6 +97,11 @@ namespace EcoUpdater.Tests
             Assert.Equal(2, configuration.ConfigStructureVersion);
             Assert.Equal(0x36, configuration.TargetDevice);
             Assert.Equal((ushort)0x0203, configuration.SW_Version);
+
+            // A payload past 64 KiB is kept whole.
+            var large = Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray();
+            configuration.LoadFile(PfiWriter.Save(PfiWriter.Pfc(3, 0x36, 0x0102, large)));
+            Assert.Equal(large, Assert.Single(configuration.PagedFirmware).Data.ToArray());
         }
 
         [Fact]

@@ -168,7 +168,7 @@ namespace Belretix.Configuration.Models {
 					}
 
 					if (imfileVersion == 3 || imfileVersion == 4 || imfileVersion == 2 || imfileVersion == 5) {
-						UInt16 dataSize = (UInt16)(sectStartPos + filePos - 32 - br.BaseStream.Position);
+						Int32 dataSize = (Int32)(sectStartPos + filePos - 32 - br.BaseStream.Position);
 
 						Section<Byte> sect = new Section<Byte>(0, br.ReadBytes(dataSize), imfileVersion);
 						sect.DataChecksum = 0;

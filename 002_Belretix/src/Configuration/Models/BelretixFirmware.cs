@@ -191,7 +191,7 @@ namespace Belretix.Configuration.Models {
 						throw new InvalidOperationException("Unknown file format");
 
 					fileEnd = br.BaseStream.Position;
-					br.BaseStream.Seek(0, SeekOrigin.Begin);
+					br.BaseStream.Seek(recStart, SeekOrigin.Begin);
 
 					if (filePos < 59 || filePos > 33554432)
 						throw new InvalidOperationException("File is corrupted");
@@ -326,7 +326,7 @@ namespace Belretix.Configuration.Models {
 						Section<Byte> sect = new Section<Byte>(address, br.ReadBytes(dataSize));
 						sect.DataChecksum = crc;
 						ProcessedData.Add(sect);
-					} while (br.BaseStream.Position < ((Int64)filePos - 32));
+					} while (br.BaseStream.Position < (recStart + (Int64)filePos - 32));
 
 					br.BaseStream.Seek(recStart + filePos, SeekOrigin.Begin);
 				}

@@ -28,9 +28,9 @@ namespace Belretix.Configuration.Models
 			// leaves the sources as they are.
 			get
 			{
-				// Only the dictionary is copied; the lists are shared, so devices merged in below
-				// are added to DevicesDetectedForSpeed's own lists.
-				var dictionary = new Dictionary<int, List<DefaultDevice>>(DevicesDetectedForSpeed);
+				// The lists are copied too, so devices merged in below stay out of
+				// DevicesDetectedForSpeed's own lists.
+				var dictionary = DevicesDetectedForSpeed.ToDictionary(x => x.Key, x => new List<DefaultDevice>(x.Value));
 
 				foreach (var element in DevicesSearchedForSpeed)
 				{

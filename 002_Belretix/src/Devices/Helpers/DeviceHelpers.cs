@@ -64,7 +64,7 @@ namespace Belretix.Devices.Helpers
 			ushort selectedDevFrameMinVers = (ushort)((selectedSoftVersion & 0xFF00) >> 8);
 			// The frame version is byte 1 of the software version; for 0x5D12 it is 0x5D. A null
 			// readed version gives null, so the comparison fails.
-			ushort readedDevFrameMinVers = (ushort)((readedSoftVersion & 0xFF00) >> 8);
+			ushort? readedDevFrameMinVers = (ushort?)((readedSoftVersion & 0xFF00) >> 8);
 
 			if (selectedDevID == SPARK_820X_modA_id && readedDevID == EcoMaxx800R_modA_id && readedDevFrameMinVers >= minVersRequired)
 			{
