@@ -144,7 +144,10 @@ namespace EcoUpdater.Model
             }
             else
             {
-                return selectedDevice.Copy();
+                // The selected device's copy shows the loaded firmware, not its own.
+                var otherCopy = selectedDevice.Copy();
+                otherCopy.FirmwareInfo = _firmware;
+                return otherCopy;
             }
 
         }
@@ -170,8 +173,7 @@ namespace EcoUpdater.Model
         }
 
         private string GetDateDisplay() {
-            // The date comes from the device's firmware info; for a non-matching selected device
-            // that is its own firmware, not the one being shown.
+            // The date comes from the loaded firmware, which every branch of GetTargetDevice attaches.
             return _targetDevice.FirmwareInfo.SW_DateTime;
         }
     }

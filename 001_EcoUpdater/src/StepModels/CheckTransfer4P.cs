@@ -86,15 +86,15 @@ namespace EcoUpdater.StepModels
             // while it is checked.
             _eventAggregator.Unsubscribe(this);
             // A first data byte of 0 ends the step as Done. Any other value fails the step with
-            // details built by ErrorDetails4P.
-            if (ResponseFrame.Data[0] == 0)
+            // details built by ErrorDetails4P, and so does a missing reply, as NoResponse.
+            if (ResponseFrame?.Data[0] == 0)
             {
                 Status = StepStatusEnum.Done;
             }
             else
             {
                 Status = StepStatusEnum.Failed;
-                throw new Exception(new ErrorDetails4P(ResponseFrame).ToString());
+                throw new Exception((ResponseFrame == null ? new ErrorDetails4P(Transfer4pStatus.NoResponse) : new ErrorDetails4P(ResponseFrame)).ToString());
             }
         }
     }

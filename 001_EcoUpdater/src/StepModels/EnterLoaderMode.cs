@@ -88,7 +88,7 @@ namespace EcoUpdater.StepModels
                     Status = resendFrame ? StepStatusEnum.Done : StepStatusEnum.Failed;
 
                     if (Status == StepStatusEnum.Done)
-                        break;
+                        return;
                 }
             }
         }

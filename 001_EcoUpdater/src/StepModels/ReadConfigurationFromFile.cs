@@ -70,9 +70,8 @@ namespace EcoUpdater.StepModels
 
         /// <summary>
         /// Header layout: byte 0 is the structure version and must be 0, bytes 1-2 are a
-        /// little-endian device id, and byte 3 is the parameters version. The data is rejected only
-        /// when both the parameters version and the device id differ, so a match on either one is
-        /// accepted.
+        /// little-endian device id, and byte 3 is the parameters version. The data is rejected when
+        /// either the parameters version or the device id differs.
         /// </summary>
         private void CheckIfConfigurationIsCorrect(byte[] data) 
         {
@@ -80,7 +79,7 @@ namespace EcoUpdater.StepModels
             {
                 throw new Exception(I18nResources.Resources.Error_ConfigurationStructureVersionUnknown);
             }
-            if (data[3] != Configuration.ParametersVersion && (data[1] | (data[2] << 8)) != Configuration.DeviceId)
+            if (data[3] != Configuration.ParametersVersion || (data[1] | (data[2] << 8)) != Configuration.DeviceId)
             {
                 throw new Exception(I18nResources.Resources.Error_ValuesReferToAnotherConfiguration);
             }
@@ -191,9 +190,8 @@ namespace EcoUpdater.StepModels
                             break;
                     }
                 }
-                // The offset advances by 3 + length although each item has a 5-byte header, so the
-                // item spacing assumed here differs from the one used for reading.
-                dataIndex = dataIndex + 3 + configSubItemLength;
+                // Each item here has a 5-byte header, so the next one starts 5 + length further on.
+                dataIndex = dataIndex + 5 + configSubItemLength;
             }
         }
         /// <summary>

@@ -83,10 +83,19 @@ namespace EcoUpdater.StepModels
             }
             
             frame = DeviceFrameBuilder.Build(device, GET_EDITABLE_PARAMETERS_DATA, RequestCodeEnum.ReadConfigurationSchema, device.DeviceState);
-            // The loop exits only once editable parameter data has arrived.
-            while (ReadedConfigDescription.ConfigParamsViewData == null )
+            // Two rounds of retries, as for the scheme; without editable parameter data by then
+            // (or once cancelled) the step fails.
+            var rounds = 0;
+            while (ReadedConfigDescription.ConfigParamsViewData == null && rounds++ < 2)
             {
                 await _serial.SyncWrite(frame, MAX_REPEAT_FOR_READ_CONFIG_SCHEMA, 1000, cancellationToken);
+            }
+
+            if (ReadedConfigDescription.ConfigParamsViewData == null)
+            {
+                _eventAggregator.Unsubscribe(this);
+                Status = StepStatusEnum.Failed;
+                return;
             }
 
             UpdateParametersConfig();

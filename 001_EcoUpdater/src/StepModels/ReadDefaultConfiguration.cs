@@ -228,6 +228,8 @@ namespace EcoUpdater.StepModels
         {
             if (parameter is Default2BParameter)
             {
+                // Cleared first: two shifts of the int value would keep an old value's bits.
+                parameter.Value = 0;
                 for (var j = 1; j >= 0; j--)
                 {
                     parameter.Value <<= 8;

@@ -45,8 +45,14 @@ namespace EcoUpdater.StepModels
 
             SetConfigurations();
 
-            // If either configuration is missing, ConfigurationToRestore stays null and building
-            // the frame throws.
+            // If either configuration is missing, ConfigurationToRestore stays null: nothing can
+            // be restored, and the step fails.
+            if (ConfigurationToRestore == null)
+            {
+                _eventAggregator.Unsubscribe(this);
+                Status = StepStatusEnum.Failed;
+                return;
+            }
             byte[] buffer = CreateDataToSendArray();
             IFrame frame = DeviceFrameBuilder.Build(device, buffer,
                                                     Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetConfigActualData,

@@ -43,6 +43,13 @@ namespace EcoUpdater.StepModels
             _eventAggregator.Subscribe(this);
 
             SetConfigurations();
+            // Without both configurations there is nothing to restore, and the step fails.
+            if (ConfigurationToRestore == null)
+            {
+                _eventAggregator.Unsubscribe(this);
+                Status = StepStatusEnum.Failed;
+                return;
+            }
 
             // Ramka 1 - wzorcowe wartości parametrów pomiarowych 0x11
             await SetConfigData(SetDataToSend(Belretix.TransmissionProtocols.Helpers.Enums.RequestCodeEnum.SetCommonValues), device, cancellationToken,
@@ -67,10 +74,9 @@ namespace EcoUpdater.StepModels
             }
             // Wymazanie pamięci od zera
             EraseEeprom ereaseEeprom = IoC.Get<EraseEeprom>();
-            // Repeats the erase until it reports Done. A cancellation that never yields Done keeps
-            // this loop running.
+            // Repeats the erase until it reports Done, or until the run is cancelled.
             await ereaseEeprom.Execute(device, cancellationToken);
-            while (ereaseEeprom.Status != StepStatusEnum.Done)
+            while (ereaseEeprom.Status != StepStatusEnum.Done && !cancellationToken.IsCancellationRequested)
             {
                 await ereaseEeprom.Execute(device, cancellationToken);
             }

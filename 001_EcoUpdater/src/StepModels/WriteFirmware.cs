@@ -55,7 +55,7 @@ namespace EcoUpdater.StepModels
             Debug.WriteLine("================================ START WRITE =====================================");
             Status = StepStatusEnum.InProgress;
             _currentSectionIdx = 0;
-            _lastWrittenSectionIdx = 0;
+            _lastWrittenSectionIdx = -1;
             _currentFrameRepeatCount = 0;
             _eventAggregator.Subscribe(this);
 
@@ -64,9 +64,9 @@ namespace EcoUpdater.StepModels
             var pagesToWrite = _firmwareContainer.Firmware.PagedFirmware.Count;
             _eventAggregator.PublishOnUIThread(_firmwareWriteProgressModel.SetVisibility(true).SetMaxValue(pagesToWrite).SetValue(_currentSectionIdx));
 
-            // The loop ends when the second-to-last acknowledged index reaches pagesToWrite-1.
-            // Example: 10 pages, so after page 9 succeeds, _lastWrittenSectionIdx is 9 and the
-            // loop stops. With zero pages the target is -1, which is never reached.
+            // The loop ends when the last acknowledged index reaches pagesToWrite-1 (-1 before any
+            // page). Example: 10 pages, so after page 9 succeeds, _lastWrittenSectionIdx is 9 and
+            // the loop stops; one page is written once, and zero pages write nothing.
             while (_lastWrittenSectionIdx != pagesToWrite - 1)
             {
                 if (cancellationToken.IsCancellationRequested)

@@ -212,7 +212,8 @@ namespace EcoUpdater.ViewModels
 
         public void NextView()
         {
-            if (_currentViewIdx == _viewModelsDict.Count - 1)
+            // The last key (3) is the upper bound; the count would also include the key -1.
+            if (_currentViewIdx == _viewModelsDict.Last().Key)
                 return;
 
             _currentViewIdx++;

@@ -46,11 +46,12 @@ namespace EcoUpdater.Tests.Jobs
             byte[][] profiles = { new byte[] { 56, 46, 41, 81, 21, 61, 0, 0, 1, 0 }, new byte[] { 66, 51, 41, 81, 21, 61, 0, 0, 2, 0 } };
             byte[] Pfc(int subtype, byte[] body) => PfiWriter.Pfc(subtype, 0x36, 0x0200, body);
             // General data and view data as the device's own schema; then the default items and
-            // the current values, each the payload of its Set request.
+            // the current values, each the payload of its Set request, behind an item the
+            // program does not use.
             var file = JobRig.FirmwareFile(0x36, 0x0200, Pfc(2, unit.Schema), Pfc(3, unit.ViewData),
                 Pfc(4, PfiWriter.Items(0x36, 1, (0x11, common), (0x12, ranges), (0x13, names[..15]), (0x14, fixedValues),
                     (0x15, profiles[0].Prepend((byte)0).ToArray()), (0x15, profiles[1].Prepend((byte)1).ToArray()))),
-                Pfc(5, PfiWriter.Items(0x36, 1, (0x70, new byte[] { 5, 0 }.Concat(current).ToArray()))));
+                Pfc(5, PfiWriter.Items(0x36, 1, (0x71, new byte[] { 2, 0, 9, 9 }), (0x70, new byte[] { 5, 0 }.Concat(current).ToArray()))));
             await rig.ReadDevices();
             await ToFirmwareScreen(rig, file);
 

@@ -17,7 +17,8 @@ namespace EcoUpdater.Tests.Jobs
         {
             using var rig = new JobRig(StandInKind.Dead);
             var serial = IoC.Get<SerialCommunication>();
-            var file = JobRig.FirmwareFile(0x20, 0x0200);
+            // The whole image in one page.
+            var file = JobRig.FirmwareFile(0x20, 0x0200, onePage: true);
 
             // Read with Alt+Shift (SelectDeviceViewModel.ReadDevices) without the keyboard.
             rig.Firmware.DeadRecovery = true;

@@ -69,12 +69,22 @@ namespace EcoUpdater.Tests.Jobs
         /// </summary>
         public static string FirmwareFile(ushort target, uint sw, params byte[][] extraRecords)
         {
+            return FirmwareFile(target, sw, false, extraRecords);
+        }
+
+        /// <summary>
+        /// As above; with onePage the same bytes come as a single section at 0.
+        /// </summary>
+        public static string FirmwareFile(ushort target, uint sw, bool onePage, params byte[][] extraRecords)
+        {
             var date = new DateTime(2026, 1, 2);
             var random = new Random(target + (int)sw);
             byte[] Bytes(int count) { var bytes = new byte[count]; random.NextBytes(bytes); return bytes; }
             var versionBlock = BitConverter.GetBytes(sw).Concat(BitConverter.GetBytes(date.ToBinary()))
                 .Concat(BitConverter.GetBytes((ushort)0)).Concat(BitConverter.GetBytes((ushort)0xFFFF));
             var sections = new[] { (0x000u, Bytes(256)), (0x100u, versionBlock.Concat(Bytes(240)).ToArray()), (0x200u, Bytes(256)) };
+            if (onePage)
+                sections = new[] { (0x000u, sections.SelectMany(s => s.Item2).ToArray()) };
             var pfi = PfiWriter.Pfi(3, target, sections, new byte[] { 0x28, 0x1D, 0x3F, 0x47 }, 0x21, sw, date, (0, 0x2FF), 0, 0xFFFF);
             return PfiWriter.Save(new[] { pfi }.Concat(extraRecords).ToArray());
         }

@@ -32,6 +32,11 @@ namespace EcoUpdater.Tests.Jobs
             Assert.True(await JobRig.Until(() => rig.Shell.Infos.ToList().Any(i => i.Type == InfoTypeEnum.Warning && i.Message == Resources.Error_DeviceIncompatible), 10));
             Assert.False(rig.Shell.NavigationModel.NextEnabled);
             Assert.Null(screen.FilePath);
+
+            // A file for a device neither listed nor selected shows its own version, not the device's.
+            rig.Shell.PreviousView();
+            rig.ToFirmwareScreen(master, JobRig.FirmwareFile(0x99, 0x0305));
+            Assert.True(await JobRig.Until(() => screen.FirmwareDisplayInfo?.SwVersionDisplay == "3.5", 10), screen.FirmwareDisplayInfo?.SwVersionDisplay);
         }
     }
 }

@@ -29,6 +29,9 @@ namespace EcoUpdater.Tests.Jobs
             Assert.All(Steps, s => Assert.Equal(StepStatusEnum.Done, s.Status));
             var result = Get<FirmwareUpdatedViewModel>();
             Assert.Equal(I18nResources.Resources.FirmwareLoadedSuccessfully, result.UpdateStatusText);
+            // Next on the last screen stays there.
+            rig.Shell.NextView();
+            Assert.Same(result, rig.Shell.ActiveItem);
 
             result.UpdateNextDevice();
 

@@ -7,10 +7,7 @@ namespace EcoUpdater.Helpers.Enums
     /// </summary>
     public enum AppModesEnum
     {
-        /// <summary>
-        /// Default mode uses the WriteError4P_Timeout resource key for its display text.
-        /// </summary>
-        [Display(Name = "WriteError4P_Timeout", ResourceType = typeof(I18nResources.Resources))]
+        [Display(Name = "DefaultMode", ResourceType = typeof(I18nResources.Resources))]
         Default,
         [Display(Name = "NoCheck", ResourceType = typeof(I18nResources.Resources))]
         NoDeviceCheck,
