@@ -51,14 +51,13 @@ namespace EcoUpdater.StepModels
             if (cancellationToken.IsCancellationRequested)
                 Status = StepStatusEnum.Canceled;
 
-            // Unsubscribes only on this cancel path; on normal completion the step stays
-            // subscribed.
             if (!await _delayTimer.DelaySingle(cancellationToken))
             {
                 _eventAggregator.Unsubscribe(this);
                 Status = StepStatusEnum.Canceled;
                 return;
             }
+            _eventAggregator.Unsubscribe(this);
             // The extra wait before updating applies only after a successful confirmation.
             if (Status == StepStatusEnum.Done)
                 await Task.Delay(device.ExtraTimeBeforeUpdate);

@@ -44,11 +44,12 @@ namespace EcoUpdater.StepModels
 
         /// <summary>
         /// Any exception returns false, whether from a missing file, a missing DeviceList node or a
-        /// bad value in one device. Devices added before the failure stay in AllDevices when the
-        /// fallback file is then loaded.
+        /// bad value in one device. Devices added before the failure are taken out again, so the
+        /// fallback file does not add them twice.
         /// </summary>
         private bool LoadDevices(string path)
         {
+            var loadedBefore = _devicesContainer.AllDevices.Count;
             try
             {
                 var xmlDoc = new XmlDocument();
@@ -65,6 +66,7 @@ namespace EcoUpdater.StepModels
             }
             catch
             {
+                _devicesContainer.AllDevices.RemoveRange(loadedBefore, _devicesContainer.AllDevices.Count - loadedBefore);
                 return false;
             }
         }

@@ -39,6 +39,9 @@ namespace EcoUpdater.StepModels
                 return;
             if (message.Data.Count() == 0)
                 return;
+            // Editable data has nowhere to go before a scheme is stored.
+            if (message.Data[0] == (byte)GetParamsTypeEnum.EditableParamsData && ReadedConfigDescription == null)
+                return;
             if (message.Data[0] == (byte)GetParamsTypeEnum.StructureScheme && ReadedConfigDescription == null)
             {
                 ReadedConfigDescription = new ReadedConfigDescription(message.Data.Skip(1).ToArray());

@@ -140,9 +140,9 @@ namespace EcoUpdater.StepModels
 				if (framesToSendWithSpeed.ContainsKey(speed))
 				{
 					var framesForSpeed = framesToSendWithSpeed.Where(k => k.Key == speed).FirstOrDefault().Value;
-					// Counts as a duplicate when every byte of an existing frame also occurs in
-					// the new one, a set test that ignores order and counts.
-					if (!framesForSpeed.Any(f => !f.ToBytes().Except(frame.ToBytes()).Any()))
+					// Counts as a duplicate only when an existing frame has the same bytes in the
+					// same order.
+					if (!framesForSpeed.Any(f => f.ToBytes().SequenceEqual(frame.ToBytes())))
 						framesToSendWithSpeed.Where(k => k.Key == speed).FirstOrDefault().Value.Add(frame);
 				}
 				else

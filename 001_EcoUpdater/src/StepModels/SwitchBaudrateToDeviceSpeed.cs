@@ -26,10 +26,12 @@ namespace EcoUpdater.StepModels
 		public override async Task Execute(DefaultDevice device, CancellationToken cancellationToken = default)
 		{
 			Status = StepStatusEnum.InProgress;
-			// Cancellation only marks the status here; the step still goes on and can overwrite
-			// it.
+			// A cancelled run leaves the port speed as it is.
 			if (cancellationToken.IsCancellationRequested)
+			{
 				Status = StepStatusEnum.Canceled;
+				return;
+			}
 			if (device == null)
 			{
 				Status = StepStatusEnum.Failed;

@@ -88,7 +88,7 @@ namespace EcoUpdater.StepModels
                     }
                 }
 
-                if (!selectedDeviceInfo.CompareInvertedProcessorSignature(readedConfiguration))
+                if (selectedDeviceInfo == null || !selectedDeviceInfo.CompareInvertedProcessorSignature(readedConfiguration))
                     throw new FirmwareValidationException(I18nResources.Resources.Error_ProcessorsIncompatible);
 
                 Status = StepStatusEnum.Done;

@@ -101,7 +101,8 @@ namespace EcoUpdater.StepModels
                             _firmwareContainer.Firmware.Verification.VerificationData[1] != responseFrame.Data[1])
                         {
                             Status = StepStatusEnum.Failed;
-                            // Returns without unsubscribing and without the closing delay.
+                            // Returns without the closing delay.
+                            _eventAggregator.Unsubscribe(this);
                             return;
                         }
 

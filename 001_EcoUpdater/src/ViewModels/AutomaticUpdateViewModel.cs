@@ -116,6 +116,8 @@ namespace EcoUpdater.ViewModels
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                // The port may be open already; the update that would close it is not reached.
+                await _serial.Close();
                 // On any setup failure the Next button is shown so the user can move on to the
                 // result screen.
                 _navigationModel.SetNextVisibility(true).SetNextIsEnable(true).SetPreviousIsEnable(false).SetCancelIsEnable(false);

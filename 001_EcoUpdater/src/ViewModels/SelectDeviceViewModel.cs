@@ -319,6 +319,8 @@ namespace EcoUpdater.ViewModels
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                // The port is closed here too, so a later read can open it again.
+                await _serial.Close();
             }
         }
 
