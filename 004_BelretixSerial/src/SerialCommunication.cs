@@ -141,11 +141,9 @@ namespace Belretix.Serial
             while (_lastReceivedFrame == null || frame.Function != _lastReceivedFrame.Function - 128)
             {
                 await Task.Delay(1);
-                if (_timerTimeout && _lastReceivedFrame == null)
-                    return false;
-                // After timeout with some other frame received the expected reply still never
-                // came, so false is returned as well.
-                if (_timerTimeout && _lastReceivedFrame != null)
+                // After timeout the expected reply never came, whether or not some other frame
+                // was received meanwhile.
+                if (_timerTimeout)
                     return false;
  
                 if (cancellationToken.IsCancellationRequested)
