@@ -24,7 +24,7 @@
  * DeviceState in the app is Unknown (address ED, id FF) until it is in its loader. The GazModem
  * device talks GazModem in normal mode and Eco in boot mode; the others talk Eco.
  *
- * UNITS (as in 001_EcoUpdater/HexCryptDevConf.xml)
+ * UNITS (as in EcoUpdater/HexCryptDevConf.xml)
  * kind      name                 B_ID  address normal/boot
  * master    ecoMAXX800R mod A    36    45 / ED   answers for its slave, the panel, too:
  *           ecoMAXX800R panel    37    50 / ED

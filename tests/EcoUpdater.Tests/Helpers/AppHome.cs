@@ -10,7 +10,7 @@ namespace EcoUpdater.Tests.Helpers
     /// </summary>
     public static class AppHome
     {
-        public static readonly string ExampleDeviceList = Path.Combine(RepositoryRoot(), "001_EcoUpdater", "HexCryptDevConf.xml");
+        public static readonly string ExampleDeviceList = Path.Combine(RepositoryRoot(), "EcoUpdater", "HexCryptDevConf.xml");
 
         public static string Prepare()
         {
