@@ -41,12 +41,12 @@ namespace EcoUpdater.Model
             // leaves ErrorCode at 0.
             if ((transferStatus == Transfer4pStatus.NoResponse) || (transferStatus == Transfer4pStatus.Timeout))
             {
-                ErrorCode = 4;
+                ErrorCode = (byte)ErrosCode4PEnum.Timeout;
             }
 
             if (transferStatus == Transfer4pStatus.InvalidCrc)
             {
-                ErrorCode = 11;
+                ErrorCode = (byte)ErrosCode4PEnum.InvalidFileCrc;
             }
             
         }

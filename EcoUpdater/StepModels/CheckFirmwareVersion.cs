@@ -94,7 +94,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != 0xC0 && message.Function != 0xE8)
+            if (message.Function != (byte)ResponseCodeEnum.GetHwSwVersion && message.Function != (byte)ResponseCodeEnum.GetHwSwVersionGazModem)
                 return;
 
             // Once MasterDevice is set, replies are expected from the master, not from the device

@@ -4,6 +4,7 @@ using EcoUpdater.Helpers.Enums;
 using EcoUpdater.Model;
 using I18nResources;
 using Belretix.Configuration.DeviceModels;
+using Belretix.Configuration.Enums;
 using Belretix.Configuration.Helpers;
 using Belretix.Configuration.Models;
 using Belretix.Serial;
@@ -32,12 +33,12 @@ namespace EcoUpdater.StepModels
         }
 
         /// <summary>
-        /// Only a frame with function 195 and exactly three data bytes is taken as the reply.
+        /// Only a Check4P reply with exactly three data bytes is taken as the reply.
         /// Storing it sets Elapsed on the delay timer that Execute waits on.
         /// </summary>
         public void Handle(IFrame message)
         {
-            if (message.Function != 195)
+            if (message.Function != (byte)ResponseCodeEnum.Check4P)
                 return;
 
             if (message.Data.Length != 3)
@@ -87,7 +88,7 @@ namespace EcoUpdater.StepModels
             _eventAggregator.Unsubscribe(this);
             // A first data byte of 0 ends the step as Done. Any other value fails the step with
             // details built by ErrorDetails4P, and so does a missing reply, as NoResponse.
-            if (ResponseFrame?.Data[0] == 0)
+            if (ResponseFrame?.Data[0] == (byte)ErrosCode4PEnum.ACK)
             {
                 Status = StepStatusEnum.Done;
             }

@@ -4,6 +4,7 @@ using EcoUpdater.Helpers.Enums;
 using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Models;
 using Belretix.Devices.DeviceModels;
+using Belretix.Devices.Enums;
 using Belretix.Serial;
 using Belretix.TransmissionProtocols;
 using System.Collections.Generic;
@@ -35,7 +36,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.SourceAddress[0] != 0x45)
+            if (message.SourceAddress[0] != (byte)DeviceTypesForAddressesEnum.modul_A)
             {
                 return;
             }

@@ -34,7 +34,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != 0xC1)
+            if (message.Function != (byte)ResponseCodeEnum.Get4PDetails)
                 return;
 
             // Only 18-byte data blocks are taken as details; others are ignored.

@@ -29,7 +29,7 @@ namespace EcoUpdater.StepModels
 
         public void Handle(IFrame message)
         {
-            if (message.Function != 0xC0)
+            if (message.Function != (byte)ResponseCodeEnum.GetHwSwVersion)
                 return;
 
             if (_currentDevice.GetId(DeviceStateEnum.NormalModeSingle) != message.Id)

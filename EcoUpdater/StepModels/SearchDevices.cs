@@ -40,7 +40,7 @@ namespace EcoUpdater.StepModels
 		/// </summary>
 		public async void Handle(IFrame message)
 		{
-			if (message.Function != 0xC0 && message.Function != 0xE8) return;
+			if (message.Function != (byte)ResponseCodeEnum.GetHwSwVersion && message.Function != (byte)ResponseCodeEnum.GetHwSwVersionGazModem) return;
 
 			var device = _devicesContainer.AllDevices.Where(d => d.GetId(DeviceStateEnum.NormalModeSingle) == message.Id).FirstOrDefault();
 			if (device == null)

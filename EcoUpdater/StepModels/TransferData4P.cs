@@ -52,7 +52,7 @@ namespace EcoUpdater.StepModels
 		{
 			// Only 0xC2 replies with exactly 7 data bytes are kept, since bytes 5 and 6 are read
 			// as the CRC.
-			if (message.Function != 0xC2)
+			if (message.Function != (byte)ResponseCodeEnum.Transfer4P)
 				return;
 			if (message.Data.Length != 7)
 				return;

@@ -16,6 +16,7 @@ using I18nResources;
 using Belretix.Configuration.DeviceModels;
 using Belretix.Configuration.Enums;
 using Belretix.Configuration.Models;
+using Belretix.Devices.Enums;
 using Belretix.Logger;
 using Belretix.Serial;
 using Resources = I18nResources.Resources;
@@ -284,7 +285,7 @@ namespace EcoUpdater.ViewModels
                                 // Devices at address 0x45 also need their configuration schema
                                 // read before they are listed. That read is given a fresh token,
                                 // so Cancel does not interrupt it.
-                                if (device.FirmwareInfo.DevAddress == 0x45)
+                                if (device.FirmwareInfo.DevAddress == (byte)DeviceTypesForAddressesEnum.modul_A)
                                 {
                                     await IoC.Get<ReadConfigurationSchema>().Execute(device, new CancellationToken());
                                 }

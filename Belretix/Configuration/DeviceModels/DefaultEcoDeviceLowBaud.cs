@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Belretix.Configuration.Enums;
+using Belretix.Devices.Enums;
 
 namespace Belretix.Configuration.DeviceModels
 {
@@ -16,7 +17,7 @@ namespace Belretix.Configuration.DeviceModels
             {
                 case DeviceStateEnum.NormalModeSingle:
                 case DeviceStateEnum.NormalModeAll:
-                    return 0x55;
+                    return (byte)DeviceTypesForAddressesEnum.PC;
                 case DeviceStateEnum.BootModeSingle:
                 case DeviceStateEnum.BootModeAll:
                     return 0xFF;

@@ -1,4 +1,5 @@
 using Belretix.Configuration.Enums;
+using Belretix.Devices.Enums;
 
 namespace Belretix.Configuration.DeviceModels
 {
@@ -19,7 +20,7 @@ namespace Belretix.Configuration.DeviceModels
             {
                 case DeviceStateEnum.NormalModeSingle:
                 case DeviceStateEnum.NormalModeAll:
-                    return 0x50;
+                    return (byte)DeviceTypesForAddressesEnum.panel;
                 case DeviceStateEnum.BootModeSingle:
                 case DeviceStateEnum.BootModeAll:
                     return 0xED;

@@ -1,5 +1,6 @@
 using System;
 using Belretix.Configuration.Enums;
+using Belretix.Devices.Enums;
 
 namespace Belretix.Configuration.DeviceModels
 {
@@ -49,12 +50,12 @@ namespace Belretix.Configuration.DeviceModels
             {
                 case DeviceStateEnum.NormalModeSingle:
                 case DeviceStateEnum.NormalModeAll:
-                    return 0x55;
+                    return (byte)DeviceTypesForAddressesEnum.PC;
                 case DeviceStateEnum.BootModeSingle:
                 case DeviceStateEnum.BootModeAll:
-                    return 0x03;
+                    return (byte)DeviceTypesForAddressesEnum.komputer_PC;
                 default:
-                    return 0x03;
+                    return (byte)DeviceTypesForAddressesEnum.komputer_PC;
             }
         }
     }

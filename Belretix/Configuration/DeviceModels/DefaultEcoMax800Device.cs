@@ -1,4 +1,5 @@
 using Belretix.Configuration.Enums;
+using Belretix.Devices.Enums;
 
 namespace Belretix.Configuration.DeviceModels
 {
@@ -13,7 +14,7 @@ namespace Belretix.Configuration.DeviceModels
             {
                 case DeviceStateEnum.NormalModeSingle:
                 case DeviceStateEnum.NormalModeAll:
-                    return 0x45;
+                    return (byte)DeviceTypesForAddressesEnum.modul_A;
                 case DeviceStateEnum.BootModeSingle:
                 case DeviceStateEnum.BootModeAll:
                     return 0xED;

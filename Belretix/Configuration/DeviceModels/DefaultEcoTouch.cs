@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Belretix.Configuration.Enums;
+using Belretix.Devices.Enums;
 
 namespace Belretix.Configuration.DeviceModels
 {
@@ -38,7 +39,7 @@ namespace Belretix.Configuration.DeviceModels
             {
                 case DeviceStateEnum.NormalModeSingle:
                 case DeviceStateEnum.NormalModeAll:
-                    return FirmwareInfo?.DevSignature != null ? FirmwareInfo.DevAddress : (byte)0x50;
+                    return FirmwareInfo?.DevSignature != null ? FirmwareInfo.DevAddress : (byte)DeviceTypesForAddressesEnum.panel;
                 case DeviceStateEnum.BootModeSingle:
                 case DeviceStateEnum.BootModeAll:
                 default:

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Belretix.Configuration.Enums;
+using Belretix.Devices.Enums;
 
 namespace Belretix.Configuration.DeviceModels
 {
@@ -117,7 +118,7 @@ namespace Belretix.Configuration.DeviceModels
                 case DeviceStateEnum.BootModeSingle:
                 case DeviceStateEnum.BootModeAll:
                 default:
-                    return 0x55;
+                    return (byte)DeviceTypesForAddressesEnum.PC;
             }
         }
     }
