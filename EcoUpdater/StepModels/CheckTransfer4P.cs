@@ -67,7 +67,7 @@ namespace EcoUpdater.StepModels
 
             var frame = DeviceFrameBuilder.Build(device, frameData.ToArray(), RequestCodeEnum.Check4P, device.DeviceState);
             // The repeat count and timeout come from the device's 4P details.
-            var frameSendCorrectly = await _serial.SyncWrite(frame, (int)device.Device4PDetails.Repeats, (int)device.Device4PDetails.Timeout, cancellationToken);
+            var frameSendCorrectly = await _serial.SyncWrite(frame, device.Device4PDetails.Repeats, device.Device4PDetails.Timeout, cancellationToken);
 
             if (!frameSendCorrectly)
             {

@@ -268,7 +268,7 @@ namespace EcoUpdater.ViewModels
                     }
                     else if (_currentStep.GetType() == typeof(SearchDevices) && _deviceFound)
                     {
-                        ((SearchDevices)step).Status = StepStatusEnum.Done;
+                        step.Status = StepStatusEnum.Done;
                         // The old source is already cancelled by Handle(DefaultDevice). Without a
                         // new one, every later step would see cancellation.
                         _cancellationTokenSource = new CancellationTokenSource();

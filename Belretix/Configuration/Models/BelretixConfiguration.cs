@@ -66,10 +66,10 @@ namespace Belretix.Configuration.Models {
 							filePos = br.ReadUInt32();
 
 							//Sometime errors in tools writing corrupt file. Length to big
-							if (br.BaseStream.Length < (Int64)filePos)
+							if (br.BaseStream.Length < filePos)
 								filePos = br.BaseStream.Length;
 
-							br.BaseStream.Seek((Int64)filePos - 9, SeekOrigin.Current);
+							br.BaseStream.Seek(filePos - 9, SeekOrigin.Current);
 							continue;
 						}
 						else
@@ -92,7 +92,7 @@ namespace Belretix.Configuration.Models {
 					else
 						throw new InvalidOperationException(String.Format("Unknown file format"));
 
-					fileEnd = (Int64)br.BaseStream.Position;
+					fileEnd = br.BaseStream.Position;
 					br.BaseStream.Seek(sectStartPos, SeekOrigin.Begin);
 
 					if (filePos < 50 || filePos > 33554432)
@@ -118,7 +118,7 @@ namespace Belretix.Configuration.Models {
 					br.BaseStream.Seek(fileEnd, SeekOrigin.Begin);
 
 					if (bfileVersion >= 2) {
-						iTemp = ((Int32)br.ReadUInt16());
+						iTemp = br.ReadUInt16();
 						TargetDevice = (UInt16)(iTemp);
 					}
 

@@ -163,7 +163,7 @@ namespace Belretix.Configuration.Models {
 							filePos = br.ReadUInt32();
 
 							//Sometime errors in tools writing corrupt file. Length to big
-							if (br.BaseStream.Length < (Int64)filePos)
+							if (br.BaseStream.Length < filePos)
 								filePos = br.BaseStream.Length;
 
 							br.ReadByte();
@@ -176,11 +176,11 @@ namespace Belretix.Configuration.Models {
 
 						if (imfileVersion == 1) {
 							filePos = br.ReadUInt32();
-							br.BaseStream.Seek((Int64)filePos - 9, SeekOrigin.Current);
+							br.BaseStream.Seek(filePos - 9, SeekOrigin.Current);
 						}
 						else if (imfileVersion == 2) {
 							filePos = br.ReadUInt32();
-							br.BaseStream.Seek((Int64)filePos - 9, SeekOrigin.Current);
+							br.BaseStream.Seek(filePos - 9, SeekOrigin.Current);
 						}
 						else
 							throw new InvalidOperationException("Unknown file version");
@@ -260,8 +260,8 @@ namespace Belretix.Configuration.Models {
 						br.ReadByte();
 					}
 					else {
-						HW_Version = (UInt32)br.ReadUInt16();
-						SW_Version = (UInt32)br.ReadUInt16();
+						HW_Version = br.ReadUInt16();
+						SW_Version = br.ReadUInt16();
 						if (SW_Version <= 255)
 							SW_Version = SW_Version << 8;
 					}
@@ -326,7 +326,7 @@ namespace Belretix.Configuration.Models {
 						Section<Byte> sect = new Section<Byte>(address, br.ReadBytes(dataSize));
 						sect.DataChecksum = crc;
 						ProcessedData.Add(sect);
-					} while (br.BaseStream.Position < (recStart + (Int64)filePos - 32));
+					} while (br.BaseStream.Position < (recStart + filePos - 32));
 
 					br.BaseStream.Seek(recStart + filePos, SeekOrigin.Begin);
 				}
