@@ -214,12 +214,6 @@ namespace Belretix.Serial
                         // what SyncWrite compares.
                         _lastReceivedFrame = frame.Copy();
 
-                        string msg = string.Empty;
-                        rcvntSerialBuffArr.ToList().ForEach(el => msg += el.ToString("X2") + " ");
-
-                        string msgInp = string.Empty;
-                        _inputBuffer.ToList().ForEach(el => msgInp += el.ToString("X2") + " ");
-
                         StringBuilder stringBuilder = new StringBuilder();
                         stringBuilder.AppendLine(new string('+', 10) + "Start Correct Frame " + new string('-', 10));
                         stringBuilder.AppendLine(string.Format("{0, -20} {1}", "Frame", frame.ToString()));
@@ -430,7 +424,6 @@ namespace Belretix.Serial
                 string frameString = string.Empty;
                 data.ToList().ForEach(x => frameString += x.ToString("X2") + " ");
                 Debug.WriteLine("----------Send Frame: " + frameString);
-                frameString = string.Empty;
                 SerialPort.Write(data, 0, data.Length);
                 return true;
             }

@@ -32,10 +32,8 @@ namespace Belretix.TransmissionProtocols.EcoProtocol
 
             if (deviceId > 251)
             {
-                byte d = (byte)(0xff & deviceId);
-                byte b = (byte)(deviceId >> 8);
-                frameModel.Id = d;
-                frameModel.ProtocolVersion = new byte[] { b };
+                frameModel.Id = (byte)(0xff & deviceId);
+                frameModel.ProtocolVersion = new byte[] { (byte)(deviceId >> 8) };
             }
 
             var crc = EcoCrcHelper.CalcCrc(frameModel);

@@ -11,16 +11,6 @@ namespace Belretix.TransmissionProtocols.Helpers
     {
         public static int TryParse(List<byte> buffer, out IFrame frame)
         {
-            var debugArray = string.Empty;
-            var debugList = new List<string>();
-
-            foreach (var b in buffer)
-            {
-                var str = b.ToString("X2");
-                debugArray += str + " ";
-                debugList.Add(str);
-            }
-
             var res = -1;
             frame = null;
             var startOfFrame = buffer.FindIndex(x => x == GazModemFrame.StartByteValue);

@@ -81,7 +81,7 @@ namespace EcoUpdater.Model
         {
             // If the code has no matching enum member, TryParse leaves the default member, so its
             // display text is shown instead of the raw number.
-            var isParsed = Enum.TryParse(ErrorCode.ToString(), out ErrosCode4PEnum errosCode4PEnum);
+            Enum.TryParse(ErrorCode.ToString(), out ErrosCode4PEnum errosCode4PEnum);
 
             var output = new StringBuilder();
             output.Append(errosCode4PEnum.DisplayText());

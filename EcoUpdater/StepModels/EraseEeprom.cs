@@ -2,7 +2,6 @@ using Caliburn.Micro;
 using EcoUpdater.Helpers;
 using EcoUpdater.Helpers.Enums;
 using Belretix.Configuration.DeviceModels;
-using Belretix.Configuration.Enums;
 using Belretix.Configuration.Models;
 using Belretix.Serial;
 using Belretix.TransmissionProtocols.Helpers.Enums;
@@ -29,7 +28,6 @@ namespace EcoUpdater.StepModels
         {
             Status = StepStatusEnum.InProgress;
 
-            DeviceCommunicationTypeEnum communicationType = device.GetCommunicationType(device.DeviceState);
             byte[] data = new byte[] { 0x50, 0x4C, 0x55, 0x4D };
             var frame = DeviceFrameBuilder.Build(device, data, RequestCodeEnum.EraseEeprom, device.DeviceState);
             // Two attempts with a 5000 ms timeout each; the result alone decides Done or Failed.

@@ -47,7 +47,6 @@ namespace EcoUpdater.StepModels
             _eventAggregator.Subscribe(this);
 
             var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.GetHwSwVersion, device.DeviceState);
-            var frameBytes = frame.ToBytes();
             // Uses the rate at which this device was detected; if none matches by name, the
             // default key 0 is passed.
             int speed = _devicesContainer.AllDevicesForSpeed

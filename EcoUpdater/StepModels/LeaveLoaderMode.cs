@@ -26,7 +26,6 @@ namespace EcoUpdater.StepModels
         {
             Status = StepStatusEnum.InProgress;
 
-            var communicationType = device.GetCommunicationType(device.DeviceState);
             var frame = DeviceFrameBuilder.Build(device, null, RequestCodeEnum.LeaveLoaderMode, device.DeviceState);
             var result = await _serial.SyncWrite(frame, 5,1000,cancellationToken);
 

@@ -31,7 +31,7 @@ namespace EcoUpdater.StepModels
             var selectedDeviceMaster = DeviceHelpers.GetDeviceMaster(_devicesContainer.SelectedDevice);
             
             var frame = DeviceFrameBuilder.Build(selectedDeviceMaster, null, RequestCodeEnum.LetTalkMasterEcoMax, DeviceStateEnum.BootModeAll);
-            var result = await _serial.SyncWrite(frame, 2, 1000, cancellationToken);
+            await _serial.SyncWrite(frame, 2, 1000, cancellationToken);
 
             // The write result is not checked, so only cancellation can change this Done status.
             Status = StepStatusEnum.Done;
