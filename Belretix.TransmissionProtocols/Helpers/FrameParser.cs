@@ -79,20 +79,6 @@ namespace Belretix.TransmissionProtocols.Helpers
                             var startFrom = (startOfFrame + 1) >= buffer.Count() ? startOfFrame : startOfFrame + 1;
                             var secondFrame = buffer.FindIndex(startFrom, x => x == GazModemFrame.StartByteValue);
 
-                            var expectedStartByte = -1;
-
-                            if (secondFrame != -1 && secondFrame + 2 < buffer.Count)
-                            {
-                                var secondLength = (ushort)buffer[secondFrame + 2];
-                                secondLength <<= 8;
-                                secondLength |= buffer[secondFrame + 1];
-                                var secondLen = secondFrame + secondLength;
-                                if (buffer.Count >= secondLen && buffer[secondLen - 1] == GazModemFrame.EndByteValue)
-                                {
-                                    expectedStartByte = buffer[secondLen - 1];
-                                }
-                            }
-
                             if (secondFrame != -1)
                                 idx = secondFrame;
                             else
