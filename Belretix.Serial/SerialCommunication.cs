@@ -176,7 +176,7 @@ namespace Belretix.Serial
 
             _eventAggregator.PublishOnUIThread(TransmissionStatesEnum.Receiving);
     
-            byte[] rcvntSerialBuffArr;
+            byte[] receivedBytes;
             int matchedCnt;
             IFrame frame = null;
 
@@ -185,11 +185,11 @@ namespace Belretix.Serial
                 // The event can fire with nothing left to read; returning here still leaves the
                 // Receiving state published.
                 if (SerialPort.BytesToRead == 0) return;
-                rcvntSerialBuffArr = new byte[SerialPort.BytesToRead];
+                receivedBytes = new byte[SerialPort.BytesToRead];
 
-                SerialPort.Read(rcvntSerialBuffArr, 0, rcvntSerialBuffArr.Length);
+                SerialPort.Read(receivedBytes, 0, receivedBytes.Length);
 
-                _inputBuffer.AddRange(rcvntSerialBuffArr);
+                _inputBuffer.AddRange(receivedBytes);
 
                 matchedCnt = 1;
                 while (matchedCnt > 0)
@@ -225,7 +225,7 @@ namespace Belretix.Serial
                     else
                     {
                         string msg = string.Empty;
-                        rcvntSerialBuffArr.ToList().ForEach(el => msg += el.ToString("X2") + " ");
+                        receivedBytes.ToList().ForEach(el => msg += el.ToString("X2") + " ");
 
                         string msgInp = string.Empty;
                         _inputBuffer.ToList().ForEach(el => msgInp += el.ToString("X2") + " ");

@@ -12,14 +12,14 @@ namespace Belretix.TransmissionProtocols.EcoProtocol
         public static EcoFrame Build(DefaultDevice device, byte[] newData, RequestCodeEnum requestCode, DeviceStateEnum deviceState)
         {
             var deviceId = device.GetId(deviceState);
-            int v = (deviceId <= 256 ? 0 : (byte)(deviceId >> 8));
+            int protocolVersion = (deviceId <= 256 ? 0 : (byte)(deviceId >> 8));
 
             var frameModel = new EcoFrame();
 
             frameModel.DestinationAddress = new byte[] { device.GetAddress(deviceState) };
             frameModel.SourceAddress = new byte[] { device.GetServiceAddress(deviceState) };
             frameModel.Id = deviceId;
-            frameModel.ProtocolVersion = new byte[] { (byte)v };
+            frameModel.ProtocolVersion = new byte[] { (byte)protocolVersion };
 
             frameModel.Function = (byte)requestCode;
 

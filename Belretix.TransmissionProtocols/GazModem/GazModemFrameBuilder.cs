@@ -11,20 +11,20 @@ namespace Belretix.TransmissionProtocols.GazModem
         {
             var frameModel = new GazModemFrame();
 
-            var Address = device.GetAddress(deviceState);
+            var address = device.GetAddress(deviceState);
             var fc = (int) requestCode;
             
             var dataList = newData == null ? new List<byte>() : new List<byte>(newData);
             var frameLen = dataList.Count + 9;
             frameModel.Length = new[] {(byte) frameLen, (byte) (frameLen >> 8)};
 
-            if (Address == 0xff)
+            if (address == 0xff)
             {
                 frameModel.DestinationAddress = new byte[] {0xff, 0xff};
             }
             else
             {
-                frameModel.DestinationAddress = new byte[] {Address, 0x00};
+                frameModel.DestinationAddress = new byte[] {address, 0x00};
             }
 
             frameModel.SourceAddress = new byte[] {device.GetServiceAddress(deviceState), 0x00};

@@ -35,7 +35,7 @@ namespace Belretix.TransmissionProtocols.Helpers
                     var startFrom = (startOfFrame + 1) >= buffer.Count() ? startOfFrame : startOfFrame + 1;
                     var secondFrame = buffer.FindIndex(startFrom, x => x == GazModemFrame.StartByteValue);
 
-                    var expectedStartByte = -1;
+                    var expectedEndByte = -1;
 
                     if (secondFrame != -1 && secondFrame + 2 < buffer.Count)
                     {
@@ -45,11 +45,11 @@ namespace Belretix.TransmissionProtocols.Helpers
                         var secondLen = secondFrame + secondLength;
                         if (buffer.Count >= secondLen && buffer[secondLen - 1] == GazModemFrame.EndByteValue)
                         {
-                            expectedStartByte = buffer[secondLen - 1];
+                            expectedEndByte = buffer[secondLen - 1];
                         }
                     }
 
-                    if (secondFrame != -1 && expectedStartByte != -1)
+                    if (secondFrame != -1 && expectedEndByte != -1)
                         idx = secondFrame;
                     else
                         idx = startOfFrame;

@@ -106,16 +106,16 @@ namespace EcoUpdater.StepModels
 
             deviceToCheck.ReadDeviceInformation(message.Data.ToList());
 
-            var masterDeviceSw = _currentDevice.FirmwareInfo.SW_Version;
+            var currentDeviceSw = _currentDevice.FirmwareInfo.SW_Version;
 
             // When the reply came from the master, the version compared is the one recorded for
             // the matching slave entry.
             if (deviceToCheck.GetId(DeviceStateEnum.NormalModeSingle) != _currentDevice.GetId(DeviceStateEnum.NormalModeSingle))
             {
-                masterDeviceSw = deviceToCheck.SlaveDevices.FirstOrDefault(x => x.GetId(DeviceStateEnum.NormalModeSingle) == _currentDevice.GetId(DeviceStateEnum.NormalModeSingle)).FirmwareInfo.SW_Version;
+                currentDeviceSw = deviceToCheck.SlaveDevices.FirstOrDefault(x => x.GetId(DeviceStateEnum.NormalModeSingle) == _currentDevice.GetId(DeviceStateEnum.NormalModeSingle)).FirmwareInfo.SW_Version;
             }
 
-            if (masterDeviceSw == _firmwareContainer.Firmware.SW_Version)
+            if (currentDeviceSw == _firmwareContainer.Firmware.SW_Version)
             {
                 Status = StepStatusEnum.Done;
                 // Ends the wait in Execute early once the version matches.

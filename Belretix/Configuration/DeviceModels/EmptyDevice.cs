@@ -9,9 +9,9 @@ namespace Belretix.Configuration.DeviceModels
     {
         private DefaultDevice _baseDevice;
 
-        public EmptyDevice(DefaultDevice _baseDevice)
+        public EmptyDevice(DefaultDevice baseDevice)
         {
-            this._baseDevice = _baseDevice;
+            this._baseDevice = baseDevice;
             Name = "Undefined device";
         }
 
