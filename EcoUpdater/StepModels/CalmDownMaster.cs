@@ -42,7 +42,7 @@ namespace EcoUpdater.StepModels
                 return;
             }
 
-            // The frame has no payload and addresses the master with the FlashLoader device state.
+            // The frame has no payload and addresses the master in the BootModeAll state.
             IFrame frame = DeviceFrameBuilder.Build(selectedDeviceMaster, null, RequestCodeEnum.CalmDownMasterEcoMax, DeviceStateEnum.BootModeAll);
 
             // One attempt with a 1000 timeout. The result is not read, so Status becomes Done

@@ -45,8 +45,8 @@ namespace EcoUpdater.StepModels
                 await _serial.Close();
                 await Task.Delay(device.ExtraTimeAfterUpdate);
                 await _serial.Open(_serial.SerialPort.PortName);
-                // DeviceState moves to App only on success, so later frames are built for
-                // application mode only then.
+                // DeviceState moves to NormalModeSingle only on success, so later frames are built
+                // for application mode only then.
                 device.DeviceState = DeviceStateEnum.NormalModeSingle;
             }
 

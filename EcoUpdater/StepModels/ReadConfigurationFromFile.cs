@@ -195,7 +195,7 @@ namespace EcoUpdater.StepModels
             }
         }
         /// <summary>
-        /// The first DeviceDefaultDevice section replaces Configuration. Returns false, and leaves
+        /// The first ConfigGeneralData section replaces Configuration. Returns false, and leaves
         /// Configuration unchanged, when the file has no such section.
         /// </summary>
         private bool GetConfigGeneralData() 

@@ -28,8 +28,8 @@ namespace EcoUpdater.StepModels
         }
 
         /// <summary>
-        /// Only the first ReadConfig reply whose first byte echoes the requested count is kept.
-        /// Other ReadConfig frames end the wait early.
+        /// Only the first GetConfigActualData reply whose first byte echoes the requested count is
+        /// kept. Other GetConfigActualData frames end the wait early.
         /// </summary>
         public void Handle(IFrame message)
         {

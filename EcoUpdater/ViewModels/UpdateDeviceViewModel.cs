@@ -149,7 +149,7 @@ namespace EcoUpdater.ViewModels
             {
                 //Then replace the selected device with a new selected device based on the firmware type.
                 _devicesContainer.SelectedDevice = ConfigurationHelper.GetDeviceFromFirmware();
-                // In dead recovery, the replacement device is marked Active.
+                // In dead recovery, the replacement device is marked NormalModeSingle.
                 // WaitForDeviceInLoaderMode then takes the place of the configuration reads and
                 // EnterLoaderMode.
                 _devicesContainer.SelectedDevice.DeviceState = DeviceStateEnum.NormalModeSingle;

@@ -15,8 +15,7 @@ namespace Belretix.Configuration.DeviceModels
         }
 
         /// <summary>
-        /// The boot ID 12 shares its value with EcoMax250R's normal ID 13? No: ecoMAX250W's normal
-        /// ID 13 equals EcoMax250R's boot ID.
+        /// The normal ID 13 equals EcoMax250R's boot ID.
         /// </summary>
         public override UInt16 GetId(DeviceStateEnum deviceState)
         {
