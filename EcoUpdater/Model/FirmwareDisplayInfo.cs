@@ -136,15 +136,10 @@ namespace EcoUpdater.Model
                     FirmwareInfo = _firmware
                 };
             } 
-            else if (_firmware.TargetDevice.Equals(selectedDevice.FirmwareInfo.DevID))
-            {
-                var localCopy = selectedDevice.Copy();
-                localCopy.FirmwareInfo = _firmware;
-                return localCopy;
-            }
             else
             {
-                // The selected device's copy shows the loaded firmware, not its own.
+                // The selected device's copy shows the loaded firmware, whether or not the file
+                // targets it.
                 var otherCopy = selectedDevice.Copy();
                 otherCopy.FirmwareInfo = _firmware;
                 return otherCopy;
